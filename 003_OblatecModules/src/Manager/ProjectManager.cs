@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Oblatec.Core.DataAccess;
 using Oblatec.Core.DataAccess.Adapters;
-using Oblatec.Core.DataAccess.Entities;
 using Oblatec.Core.DataAccess.Managers;
 using Oblatec.Core.Infrastructure;
 using Oblatec.Core.Infrastructure.UserManagement;

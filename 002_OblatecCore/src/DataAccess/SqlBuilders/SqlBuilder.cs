@@ -6,7 +6,6 @@ using Oblatec.Core.DataAccess.Queries;
 using Oblatec.Core.DataAccess.Model;
 using System.Text;
 using Newtonsoft.Json;
-using Oblatec.Core.Members.Model;
 using Oblatec.Core.Infrastructure;
 
 namespace Oblatec.Core.DataAccess.SqlBuilders

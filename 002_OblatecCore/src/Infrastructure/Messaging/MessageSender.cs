@@ -56,7 +56,7 @@ namespace Oblatec.Core.Infrastructure.Messaging
 
             string accountSid = "TWILIO_ACCOUNT_SID";
             string authToken = "TWILIO_AUTH_TOKEN";
-            string serviceUrl = $"https://api.twilio.com/2010-04-01/Accounts/{accountSid}/SMS/Messages.json";
+            string serviceUrl = $"{_settings.GetOblatecSettings().Sms.GatewayURL}/2010-04-01/Accounts/{accountSid}/SMS/Messages.json";
 
             var request = WebRequest.Create(serviceUrl);
             request.Method = "POST";

@@ -1,5 +1,5 @@
 using Newtonsoft.Json.Linq;
-using Oblatec.Core.DataAccess.Model.Datamodel;
+using static Oblatec.Core.DataAccess.Model.Datamodel;
 using Oblatec.Core.DataAccess.Queries;
 using Oblatec.Core.Infrastructure;
 using Oblatec.Core.Services;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Oblatec.Core;
 using Oblatec.Core.DataAccess.Adapters;
-using Oblatec.Core.DataAccess.Model.Datamodel;
+using static Oblatec.Core.DataAccess.Model.Datamodel;
 using Oblatec.Core.DataAccess.Queries;
 using Oblatec.Core.Infrastructure;
 using Oblatec.Core.Utils;

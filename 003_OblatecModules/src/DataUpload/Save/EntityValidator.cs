@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using Oblatec.Core.DataAccess.Model.Datamodel;
+using static Oblatec.Core.DataAccess.Model.Datamodel;
 using Oblatec.Core.DataAccess.Queries;
 using Oblatec.Core.Infrastructure;
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Oblatec.Core.Infrastructure;
-using Datamodel;
+using static Oblatec.Core.DataAccess.Model.Datamodel;
 using Oblatec.Core.DataAccess.Queries;
 
 namespace Oblatec.Core.DataAccess.Model.CodeGen
@@ -416,7 +416,7 @@ namespace Oblatec.Core.DataAccess.Model.CodeGen
         /// them, and base tables before views and seed rows that refer to them. Indexes are not
         /// part of this script.
         /// </summary>
-        public override string InitializeDatabase(Datamodel.Datamodel model)
+        public override string InitializeDatabase(Datamodel model)
         {
             var sb = new StringBuilder();
 

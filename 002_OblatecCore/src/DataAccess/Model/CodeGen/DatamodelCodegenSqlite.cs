@@ -2,11 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using Datamodel;
+using static Oblatec.Core.DataAccess.Model.Datamodel;
 using Oblatec.Core.DataAccess.MigrationsHelper;
 using Oblatec.Core.DataAccess.Queries;
 using Oblatec.Core.Infrastructure;
-using Table = Datamodel.Table;
+using Table = Oblatec.Core.DataAccess.Model.Datamodel.Table;
 
 namespace Oblatec.Core.DataAccess.Model.CodeGen
 {
@@ -346,7 +346,7 @@ CREATE TABLE IF NOT EXISTS AspNetUserRoles(
         /// The order matters: data tables come before audit tables and triggers, and sequences and
         /// views come before the seed rows that may use them.
         /// </summary>
-        public override string InitializeDatabase(Datamodel.Datamodel model)
+        public override string InitializeDatabase(Datamodel model)
         {
             var sb = new StringBuilder();
             sb.AppendLine(GenerateUserTables());
