@@ -199,7 +199,7 @@ namespace Oblatec.Modules.Storage
                 }
 
                 // The table permission check is skipped for this save.
-                var result = _saveEntities.Save(JObject.FromObject(new { data = inputLocations }), options: new ServiceSaveEntities.Options { IgnoreTablePermissionCheck = true });
+                var result = _saveEntities.Save(JObject.FromObject(new { entities = inputLocations }), options: new ServiceSaveEntities.Options { IgnoreTablePermissionCheck = true });
                 UpdateNullTags(adapter, result);
                 return result;
             }
@@ -329,7 +329,7 @@ namespace Oblatec.Modules.Storage
                 list.Add(item);
             }
 
-            return _saveEntities.Save(JObject.FromObject(new { data = list }), null);
+            return _saveEntities.Save(JObject.FromObject(new { entities = list }), null);
         }
 
         private void ValidateAndSetCurrentLocationID(IEnumerable<DynamicEntity> items)
