@@ -11,6 +11,10 @@ namespace Oblatec.Core.DataAccess.SqlBuilders
         {
         }
 
+        /// <summary>BIT columns hold 0 and 1, and SQLite does not read 'true'/'false' as those numbers.</summary>
+        public override string GetValue(QueryDefinition.Field field, string value) =>
+            field.DbType == System.Data.DbType.Boolean && bool.TryParse(value, out var b) ? (b ? "1" : "0") : value;
+
         protected override string GeneratePaging(int fetch, int offset) =>
             $"LIMIT {(fetch > 0 ? fetch : -1)} OFFSET {offset}";
 
