@@ -104,8 +104,8 @@ namespace Oblatec.Modules.Manager
                     // Active users come from two sources: users with their own entry on the
                     // project, and members of any department that has an entry. A user matched
                     // both ways is added twice here.
-                    users.AddRange(db.Users.Where(u => access.Any(a => a.userID == u.ID)));
-                    users.AddRange(db.Users.Where(u => access.Any(a => a.departmentID == u.DepartmentID)));
+                    users.AddRange(db.Users.AsEnumerable().Where(u => access.Any(a => a.userID == u.ID)));
+                    users.AddRange(db.Users.AsEnumerable().Where(u => u.DepartmentID != null && access.Any(a => a.departmentID == u.DepartmentID)));
 
                     // Distinct removes users added by both queries, so each active user is
                     // returned once.
