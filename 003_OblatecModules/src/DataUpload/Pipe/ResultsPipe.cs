@@ -55,10 +55,11 @@ namespace Oblatec.Modules.DataUpload.Pipe
                 //do we have it in data to insert?
                 var newRS = entitiesToInsert.Any(e => e.Table.FullName == "Assay_ResultSet" && e.ID == rsIDAlias);
                 // A result set inserted in this batch starts at group 1; an existing one gets its
-                // LatestGroup plus one, and that new group is saved back to the result set.
+                // LatestGroup plus one. Either way the group is saved as the result set's LatestGroup.
                 if (newRS)
                 {
                     _resultEntityGroup[rsIDAlias] = 1;
+                    entitiesToInsert.First(e => e.Table.FullName == "Assay_ResultSet" && e.ID == rsIDAlias)["LatestGroup"] = 1;
                 }
                 else
                 {
