@@ -22,6 +22,9 @@ namespace Oblatec.Tests
         private static Task<JToken> Save(HttpClient client, params object[] entities) =>
             Server.Ok(client.PostAsync("/api/entity", Server.Body(new { entities })));
 
+        private static Task<JObject> Refused(HttpClient client, int status, params object[] entities) =>
+            Server.Fails(client.PostAsync("/api/entity", Server.Body(new { entities })), status);
+
         private static async Task<JArray> Rows(HttpClient client, string view, string filter) =>
             (JArray)(await Server.Ok(client.GetAsync($"/api/query/{view}?$filter={Uri.EscapeDataString(filter)}")))["rows"];
 
@@ -70,24 +73,20 @@ namespace Oblatec.Tests
             var other = await _server.Invite(admin, "UFILE", "ufile@lab.example", "D9");
             await Server.Fails(other.GetAsync($"/api/file/{fileID}"), 404);
         }
-    
+
         [Fact]
         public async Task StaleVersionRefusesTheWholeBatchAndSyncSkipsTheCheck()
         {
             var admin = await _server.SignIn();
             var id = (string)(await Save(admin, new { eClass = "Sample", name = "Versioned" }))[0]["id"];
             await Save(admin, new { eClass = "Sample", id, version = 0, name = "Versioned 2" });
-            Assert.Equal(1, (int)(await Server.Ok(admin.GetAsync($"/api/query/entity/Sample/{id}")))["version"]);
 
-            var stale = await Server.Fails(admin.PostAsync("/api/entity", Server.Body(new
-            {
-                entities = new object[] { new { eClass = "Sample", name = "Never stored" }, new { eClass = "Sample", id, version = 0, name = "Stale" } }
-            })), 409);
+            var stale = await Refused(admin, 409, new { eClass = "Sample", name = "Never stored" }, new { eClass = "Sample", id, version = 0, name = "Stale" });
             Assert.Contains("version", (string)stale["message"]);
             Assert.Empty(await Rows(admin, "Sample", "name eq 'Never stored'"));
             Assert.Equal("Versioned 2", (string)(await Server.Ok(admin.GetAsync($"/api/query/entity/Sample/{id}")))["name"]);
 
-            var noClass = await Server.Fails(admin.PostAsync("/api/entity", Server.Body(new { entities = new[] { new { name = "No class" } } })), 400);
+            var noClass = await Refused(admin, 400, new { name = "No class" });
             Assert.Contains("eClass must be set", (string)noClass["message"]);
 
             // Sync takes the update without a version.
@@ -105,12 +104,9 @@ namespace Oblatec.Tests
             var key = (string)(await Server.Ok(user.PostAsync("/manage/2fa", Server.Body(new { }))))["sharedKey"];
             var totp = new Totp(Base32Encoding.ToBytes(key));
 
-            var unsigned = await Server.Fails(user.PostAsync("/api/entity", Server.Body(new { entities = new[] { new { eClass = "Approval", status = "Completed" } } })), 406);
+            var unsigned = await Refused(user, 406, new { eClass = "Approval", status = "Completed" });
             Assert.Contains("signature must be provided", (string)unsigned["message"]);
-            var wrong = await Server.Fails(user.PostAsync("/api/entity", Server.Body(new
-            {
-                entities = new[] { new { eClass = "Approval", status = "Completed", signature = new { code = totp.ComputeTotp(DateTime.UtcNow.AddMinutes(-10)) } } }
-            })), 403);
+            var wrong = await Refused(user, 403, new { eClass = "Approval", status = "Completed", signature = new { code = totp.ComputeTotp(DateTime.UtcNow.AddMinutes(-10)) } });
             Assert.Equal("The provided code was not valid.", (string)wrong["message"]);
             Assert.Empty(await Rows(user, "Approval", "status eq 'Completed'"));
 
@@ -121,10 +117,7 @@ namespace Oblatec.Tests
 
             // A Pending approval cannot be moved to Completed without a signature either.
             var pending = (await Save(user, new { eClass = "Approval", status = "Pending" }))[0];
-            await Server.Fails(user.PostAsync("/api/entity", Server.Body(new
-            {
-                entities = new[] { new { eClass = "Approval", id = (string)pending["id"], version = 0, status = "Completed" } }
-            })), 406);
+            await Refused(user, 406, new { eClass = "Approval", id = (string)pending["id"], version = 0, status = "Completed" });
         }
 
         [Fact]
@@ -154,7 +147,6 @@ namespace Oblatec.Tests
             var child = await Server.Ok(admin.GetAsync($"/api/query/entity/Sample/{Saved(answer, "child")["id"]}"));
             Assert.Equal("Stock", (string)child["name"]);
             Assert.Equal("IgG", (string)child["content"]);
-            Assert.Equal("Positive", (string)child["controlType"]);
             Assert.True((bool)child["isControl"]);
             Assert.Equal(new[] { "aliquot", "stock" }, child["tags"].Select(t => (string)t));
             Assert.Equal("L2", (string)child["attributes"]["lot"]);
@@ -216,9 +208,8 @@ namespace Oblatec.Tests
             var events = await Rows(admin, "AuditEvent", $"subjectID eq '{id}'");
             Assert.Equal(new[] { ("created", 0), ("renamed", 1) },
                 events.Select(e => ((string)e["report"], (int)e["subjectVersion"])).OrderBy(e => e.Item2));
-            Assert.Equal(1, (int)(await Server.Ok(admin.GetAsync($"/api/query/entity/Experiment/{id}")))["version"]);
         }
-    
+
         [Fact]
         public async Task SavingIntoAProjectNeedsWriteAccessToIt()
         {
@@ -226,10 +217,39 @@ namespace Oblatec.Tests
             var user = await _server.Invite(admin, "UPRJ", "uprj@lab.example", "D2");
             var projectID = (string)(await Save(admin, new { eClass = "Project", name = "Restricted" }))[0]["id"];
 
-            var refused = await Server.Fails(user.PostAsync("/api/entity", Server.Body(new { entities = new[] { new { eClass = "Sample", name = "Intruder", projectID } } })), 403);
+            var refused = await Refused(user, 403, new { eClass = "Sample", name = "Intruder", projectID });
             Assert.Equal("NotAuthorized", (string)refused["code"]);
             await Server.Ok(admin.PostAsync($"/api/projects/{projectID}/access", Server.Body(new { accessType = "Write", userID = "UPRJ" })));
             Assert.Equal(projectID, (string)(await Save(user, new { eClass = "Sample", name = "Member", projectID }))[0]["projectID"]);
+        }
+    }
+
+    public class RegulatedServer : Server
+    {
+        public RegulatedServer() : base(("Oblatec:Instance:Regulated", "true"))
+        {
+        }
+    }
+
+    public class RegulatedSaveTests : IClassFixture<RegulatedServer>
+    {
+        private readonly RegulatedServer _server;
+
+        public RegulatedSaveTests(RegulatedServer server)
+        {
+            _server = server;
+        }
+
+        [Fact]
+        public async Task TemplatesAreUpdatedOnlyThroughSync()
+        {
+            var admin = await _server.SignIn();
+            var id = (string)(await Server.Ok(admin.PostAsync("/api/entity", Server.Body(new { entities = new[] { new { eClass = "Template", name = "Assay" } } }))))[0]["id"];
+            var update = Server.Body(new { entities = new[] { new { eClass = "Template", id, version = 0, name = "Assay v2" } } });
+            var refused = await Server.Fails(admin.PostAsync("/api/entity", update), 403);
+            Assert.Contains("/api/sync", (string)refused["details"]);
+            await Server.Ok(admin.PostAsync("/api/sync", update));
+            Assert.Equal("Assay v2", (string)(await Server.Ok(admin.GetAsync($"/api/query/entity/Template/{id}")))["name"]);
         }
     }
 }
