@@ -74,6 +74,13 @@ namespace Oblatec.Core.DataAccess.MigrationsHelper
                 {
                     script.AppendLine($"DROP VIEW IF EXISTS {view.FullName}\nSQL_STATEMENT_SEPARATOR");
                 }
+                // Audit triggers list every column; SQLite only creates them when missing, so they
+                // are dropped to be created anew with the added columns.
+                foreach (var table in model.Tables.Where(t => t.DoAudit))
+                {
+                    script.AppendLine($"DROP TRIGGER IF EXISTS {table.FullName}_Insert\nSQL_STATEMENT_SEPARATOR");
+                    script.AppendLine($"DROP TRIGGER IF EXISTS {table.FullName}_Update\nSQL_STATEMENT_SEPARATOR");
+                }
                 script.AppendLine(codegen.GenerateTables(differences.MissingTables));
                 script.AppendLine(codegen.GenerateMissingColumns(differences));
                 script.AppendLine(codegen.GenerateAlterColumns(differences.DifferentColumns));
