@@ -2,6 +2,7 @@ using System.Linq;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Identity.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using Oblatec.Core.Infrastructure;
 
 namespace Oblatec.Core.DataAccess
@@ -29,13 +30,24 @@ namespace Oblatec.Core.DataAccess
         protected override void OnModelCreating(ModelBuilder builder)
         {
             base.OnModelCreating(builder);
-            builder.Entity<User>().ToTable("MD_User").HasKey(u => u.ID);
-            builder.Entity<Department>().ToTable("MD_Department").HasKey(d => d.ID);
-            builder.Entity<DeptAccessMatrix>().ToTable("RLS_DeptAccessMatrix");
-            builder.Entity<RoleAccessMatrix>().ToTable("RLS_RoleAccessMatrix");
-            builder.Entity<ProjectAccessMatrix>().ToTable("RLS_ProjectAccessMatrix");
-            builder.Entity<File>().ToTable("Core_File").HasKey(f => f.ID);
+            ToAuditedTable(builder.Entity<User>(), "MD_User").HasKey(u => u.ID);
+            ToAuditedTable(builder.Entity<Department>(), "MD_Department").HasKey(d => d.ID);
+            ToAuditedTable(builder.Entity<DeptAccessMatrix>(), "RLS_DeptAccessMatrix");
+            ToAuditedTable(builder.Entity<RoleAccessMatrix>(), "RLS_RoleAccessMatrix");
+            ToAuditedTable(builder.Entity<ProjectAccessMatrix>(), "RLS_ProjectAccessMatrix");
+            ToAuditedTable(builder.Entity<File>(), "Core_File").HasKey(f => f.ID);
         }
+
+        /// <summary>
+        /// These tables carry the datamodel's audit triggers; declared, SQL Server saves without an
+        /// OUTPUT clause, which it refuses on tables with triggers.
+        /// </summary>
+        private static EntityTypeBuilder<T> ToAuditedTable<T>(EntityTypeBuilder<T> entity, string table) where T : class =>
+            entity.ToTable(table, t =>
+            {
+                t.HasTrigger(table + "_Insert");
+                t.HasTrigger(table + "_Update");
+            });
 
         /// <summary>
         /// Stamps the shared columns the way the save service does: who and when, a default name,

@@ -127,7 +127,9 @@ namespace Oblatec.Core.DataAccess.Adapters
                     .Concat(new[] { "@id", entity["id"], "@version", entity.Value("Version") }).ToArray();
                 var count = ExecuteNonQuery($"UPDATE {entity.Table.FullName} SET {string.Join(", ", assignments)} " +
                                             $"WHERE ID = @id{(checkVersion ? " AND Version = @version" : "")}", parameters);
-                if (count != 1)
+                // ID is the key, so no row means a missing or stale one; SQL Server adds the
+                // audit trigger's row to the count.
+                if (count == 0)
                 {
                     throw new UserMessageException(ErrorCode.concurrent_modification,
                         $"{entity.Table.Name} {entity.ID} does not exist or has been changed since version {entity.Value("Version")}",
