@@ -102,17 +102,20 @@ namespace Oblatec.Tests
         }
 
         [Fact]
-        public void SecondStartAddsNullableColumnAndRefusesNotNullWithoutDefault()
+        public void LaterStartsAddColumnsAndRefuseNotNullWithoutDefaultOnTablesWithRows()
         {
             var (model, manager) = Start();
             using (var adapter = manager.CreateAdapter()) adapter.InsertEntities(new List<DynamicEntity> { NewNote(model, "N000001") });
 
             var shipped = ShippedDescription();
             Assert.Contains("    Text HTML\n", shipped);
-            (model, manager) = Start(shipped.Replace("    Text HTML\n", "    Text HTML\n    Mood VARCHAR(50)\n"));
+            // On the empty Template table a NOT NULL column without default is allowed.
+            (model, manager) = Start(shipped.Replace("    Text HTML\n", "    Text HTML\n    Mood VARCHAR(50)\n")
+                .Replace("    AccessScope VARCHAR(30)\n", "    AccessScope VARCHAR(30)\n    Level INT NOTNULL\n"));
             using (var adapter = manager.CreateAdapter())
             {
                 Assert.NotNull(adapter.LoadDatabaseTables().FindTable("Note").FindColumn("Mood"));
+                Assert.False(adapter.LoadDatabaseTables().FindTable("Template").FindColumn("Level").AllowNull);
                 var row = ReadNote(adapter, model, "N000001").Rows.Single();
                 Assert.True(row.HasField("mood"));
                 Assert.Equal("note N000001", row.Value<string>("name"));

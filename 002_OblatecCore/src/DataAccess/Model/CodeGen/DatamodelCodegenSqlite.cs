@@ -227,7 +227,8 @@ CREATE TABLE IF NOT EXISTS AspNetUserRoles(
                 if (string.IsNullOrEmpty(missingColumn.DefaultValue) && !missingColumn.AllowNull)
                 {
                     //generate default to bypass not null restriction then disallow nulls again
-                    sb.AppendLine("DEFAULT " + missingColumn.UpgradeDefaultValue + ";");
+                    // (without an UpgradeDefault the table is empty, so any literal will do)
+                    sb.AppendLine("DEFAULT " + (string.IsNullOrEmpty(missingColumn.UpgradeDefaultValue) ? "''" : missingColumn.UpgradeDefaultValue) + ";");
                     AlterColumn(sb, missingColumn);
                 }
                 else if (!string.IsNullOrEmpty(missingColumn.DefaultValue))
