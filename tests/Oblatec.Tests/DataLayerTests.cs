@@ -20,7 +20,8 @@ namespace Oblatec.Tests
     /// </summary>
     public class DataLayerTests : IDisposable
     {
-        private class Admin : ICurrentUserAccessor
+        /// <summary>The fixed admin the data-layer tests act as.</summary>
+        internal class Admin : ICurrentUserAccessor
         {
             public CurrentUser CurrentUser { get; } = new CurrentUser { ID = "ADMIN", DepartmentID = "D1", IsAdmin = true };
         }

@@ -20,11 +20,6 @@ namespace Oblatec.Tests
     /// </summary>
     public class SqlServerTests
     {
-        private class Admin : ICurrentUserAccessor
-        {
-            public CurrentUser CurrentUser { get; } = new CurrentUser { ID = "ADMIN", DepartmentID = "D1", IsAdmin = true };
-        }
-
         private readonly OblatecSettings _settings = new OblatecSettings { Database = { DBMS = "SQLSERVER", ConnectionString = "Server=nowhere;Database=oblatec" } };
         private readonly Datamodel _model;
         private readonly SqlBuilderSqlServer _builder;
@@ -32,7 +27,7 @@ namespace Oblatec.Tests
         public SqlServerTests()
         {
             _model = DatabaseMigrator.BuildModel(_settings);
-            _builder = new SqlBuilderSqlServer(new Admin(), _model);
+            _builder = new SqlBuilderSqlServer(new DataLayerTests.Admin(), _model);
         }
 
         /// <summary>The statements of a script, each without its leading comment lines.</summary>
@@ -102,7 +97,7 @@ namespace Oblatec.Tests
                 Assert.Single(statements, s => Regex.IsMatch(s, $@"^CREATE VIEW {view.FullName} AS\s+\S"));
 
             // The EF context on SQL Server knows the audit triggers of the tables it writes, so it saves without OUTPUT.
-            using (var db = new DataAccessManager(_settings, _model, new Admin()).CreateEFContext())
+            using (var db = new DataAccessManager(_settings, _model, new DataLayerTests.Admin()).CreateEFContext())
             {
                 Assert.True(db.Database.IsSqlServer());
                 foreach (var entity in db.Model.GetEntityTypes().Where(e => _model.Tables.Any(t => t.FullName == e.GetTableName() && t.DoAudit)))
