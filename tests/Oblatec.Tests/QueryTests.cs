@@ -195,5 +195,27 @@ namespace Oblatec.Tests
             Assert.Equal("NotAuthorized", (string)refused["code"]);
             Assert.Single((await Server.Ok(_server.U1.GetAsync($"/api/query/Sample?$filter=ID eq '{alpha}'")))["rows"]);
         }
+
+        [Fact]
+        public async Task AccessTypeIsDecidedPerRow()
+        {
+            await _server.Seeded();
+            var admin = await _server.SignIn();
+            await _server.Save(admin, ("Delta-1", "BC-D1"));
+            var alpha = _server.IDs["Alpha-1"];
+            var delta = _server.IDs["Delta-1"];
+
+            // The admin owns Delta-1 (Write) and reads U1's Alpha-1 through the admin rule (Read).
+            var rows = (await Server.Ok(admin.GetAsync($"/api/query/Sample?$filter=ID in ('{alpha}', '{delta}')")))["rows"];
+            Assert.Equal("Write", (string)rows.Single(r => (string)r["id"] == delta)["accessType"]);
+            Assert.Equal("Read", (string)rows.Single(r => (string)r["id"] == alpha)["accessType"]);
+
+            // So a batch updating both is refused for Alpha-1 and stores nothing.
+            await Server.Fails(admin.PostAsync("/api/entity", Server.Body(new
+            {
+                entities = new[] { new { eClass = "Sample", id = delta, version = 0, name = "Delta-2" }, new { eClass = "Sample", id = alpha, version = 0, name = "Alpha-9" } }
+            })), 403);
+            Assert.Single((await Server.Ok(admin.GetAsync("/api/query/Sample?$filter=Name eq 'Delta-1'")))["rows"]);
+        }
     }
 }

@@ -63,7 +63,7 @@ namespace Oblatec.Core.DataAccess.SqlBuilders
             // Counts DistinctColumn even when IsDistinct is false, so that column must always be
             // set.
             var select = $"SELECT COUNT({(_query.IsDistinct ? "DISTINCT " : "")}{GetField(_query.DistinctColumn)})";
-            var sql = GenerateFromJoinWhere(select);
+            var sql = GenerateFromJoinWhere(select, false);
 
             return (sql, _parameters);
         }
@@ -167,7 +167,7 @@ namespace Oblatec.Core.DataAccess.SqlBuilders
                 {
                     sql = string.Join(", ", queryColumns.Select(x => x.IsAlwaysVisible ?
                                                                 $"ent.{x.Name}" :
-                                                                $"CASE WHEN EXISTS(SELECT * FROM accessTypes WHERE accessType <> 'None') THEN ent.{x.Name} ELSE NULL END AS {x.Name}"));
+                                                                $"CASE WHEN EXISTS(SELECT * FROM accessTypes at WHERE at.ID = ent.{queryColumns.First().Name} AND at.accessType <> 'None') THEN ent.{x.Name} ELSE NULL END AS {x.Name}"));
                 }
                 else
                 {
@@ -194,9 +194,9 @@ namespace Oblatec.Core.DataAccess.SqlBuilders
 
         /// <summary>
         /// Builds CTEs: acl (rule sources), ent (filtered view rows), accessTypes (per-row access),
-        /// then the caller's SELECT over ent plus an AccessType column.
+        /// then the caller's SELECT over ent plus, unless it counts, each row's AccessType.
         /// </summary>
-        private string GenerateFromJoinWhere(string select)
+        private string GenerateFromJoinWhere(string select, bool withAccessType = true)
         {
             var sql = new StringBuilder();
 
@@ -270,13 +270,16 @@ namespace Oblatec.Core.DataAccess.SqlBuilders
             sql.AppendLine(")");
 
             sql.AppendLine(select);
-            sql.AppendLine(",");
-            // Write outranks Read; None only when no rule matched.
-            sql.AppendLine("CASE " +
-                " WHEN EXISTS(SELECT * FROM accessTypes WHERE AccessType = 'Write') THEN 'Write'" +
-                " WHEN EXISTS(SELECT * FROM accessTypes WHERE AccessType = 'Read') THEN 'Read'" +
-                " ELSE 'None'" +
-                " END AS AccessType");
+            if (withAccessType)
+            {
+                sql.AppendLine(",");
+                // Write outranks Read; None only when no rule matched the row.
+                sql.AppendLine("CASE " +
+                    $" WHEN EXISTS(SELECT * FROM accessTypes at WHERE at.ID = ent.{idColumn} AND at.AccessType = 'Write') THEN 'Write'" +
+                    $" WHEN EXISTS(SELECT * FROM accessTypes at WHERE at.ID = ent.{idColumn} AND at.AccessType = 'Read') THEN 'Read'" +
+                    " ELSE 'None'" +
+                    " END AS AccessType");
+            }
             sql.AppendLine("FROM ent");
 
             var whereAdded = false;
