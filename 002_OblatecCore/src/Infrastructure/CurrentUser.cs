@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using Oblatec.Core.DataAccess;
@@ -23,8 +24,8 @@ namespace Oblatec.Core.Infrastructure
         public bool IsAdmin { get; set; }
         public List<RoleAccessMatrix> Roles { get; set; } = new List<RoleAccessMatrix>();
         public bool IsDataManager => Roles.Any(r => r.Role == UserRole.DATA_MANAGER);
-        /// <summary>The user's authenticator (TOTP) key, as ASP.NET Core Identity keeps it.</summary>
-        public string AuthenticatorKey { get; set; }
+        /// <summary>The user's authenticator (TOTP) key as ASP.NET Core Identity keeps it, read when first asked for.</summary>
+        public Lazy<string> AuthenticatorKey { get; set; }
     }
 
     public static class UserRole

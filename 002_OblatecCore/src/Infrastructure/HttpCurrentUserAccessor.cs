@@ -37,15 +37,18 @@ namespace Oblatec.Core.Infrastructure
                 CurrentUser currentUser = null;
                 if (user != null && user.IsActive)
                 {
-                    var identity = context.RequestServices.GetRequiredService<UserManager<IdentityUser>>();
-                    var signIn = identity.GetUserAsync(context.User).GetAwaiter().GetResult();
                     currentUser = new CurrentUser
                     {
                         ID = user.ID,
                         DepartmentID = user.DepartmentID,
                         IsAdmin = user.IsAdmin,
                         Roles = user.RoleAccessMatrix.ToList(),
-                        AuthenticatorKey = signIn == null ? null : identity.GetAuthenticatorKeyAsync(signIn).GetAwaiter().GetResult()
+                        AuthenticatorKey = new Lazy<string>(() =>
+                        {
+                            var identity = context.RequestServices.GetRequiredService<UserManager<IdentityUser>>();
+                            var signIn = identity.GetUserAsync(context.User).GetAwaiter().GetResult();
+                            return signIn == null ? null : identity.GetAuthenticatorKeyAsync(signIn).GetAwaiter().GetResult();
+                        })
                     };
                 }
                 context.Items[typeof(CurrentUser)] = currentUser;

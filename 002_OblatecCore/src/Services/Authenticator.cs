@@ -23,7 +23,7 @@ namespace Oblatec.Core.Services
 
         public bool ValidateCode(string code)
         {
-            var key = _currentUserAccessor.CurrentUser?.AuthenticatorKey;
+            var key = _currentUserAccessor.CurrentUser?.AuthenticatorKey?.Value;
             if (string.IsNullOrEmpty(key) || string.IsNullOrWhiteSpace(code))
                 return false;
             var totp = new Totp(Base32Encoding.ToBytes(key));
