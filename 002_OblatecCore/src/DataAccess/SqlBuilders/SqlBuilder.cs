@@ -37,6 +37,18 @@ namespace Oblatec.Core.DataAccess.SqlBuilders
         protected abstract string ReplaceNull(string field, string replacementValue, bool isString = true);
         protected abstract string InsertDeleteAuditEvent(string tableName, string columns);
 
+        /// <summary>
+        /// For InsertDeleteAuditEvent: copies the row about to be deleted into its audit table with
+        /// operation 'D', recording who deleted it (@DeletedBy) and when in the Modified columns
+        /// where the table has them. The dialect gives the table names and its now and today.
+        /// </summary>
+        protected string CopyDeletedRowToAudit(string auditTable, string sourceTable, string tableName, string columns, string utcNow, string today)
+        {
+            var updateable = _model.Tables.First(t => t.FullName == tableName).IsUpdateable;
+            return $"INSERT INTO {auditTable} (AuditOp, {columns}{(updateable ? ", ModifiedBy, ModifiedUtc, ModifiedDate" : "")}) " +
+                   $"SELECT 'D', {columns}{(updateable ? $", @DeletedBy, {utcNow}, {today}" : "")} FROM {sourceTable} WHERE ID = @DeleteID";
+        }
+
 
         public string GetField(QueryDefinition.Field field)
         {

@@ -1,4 +1,3 @@
-using System.Linq;
 using Oblatec.Core.DataAccess.Model;
 using Oblatec.Core.DataAccess.Queries;
 using Oblatec.Core.Infrastructure;
@@ -20,15 +19,7 @@ namespace Oblatec.Core.DataAccess.SqlBuilders
         protected override string ReplaceNull(string field, string replacementValue, bool isString = true) =>
             $"ISNULL({field}, {(isString ? "'" + replacementValue.Replace("'", "''") + "'" : replacementValue)})";
 
-        /// <summary>
-        /// Copies the row about to be deleted into its audit table with operation 'D', recording
-        /// who deleted it and when in the Modified columns where the table has them.
-        /// </summary>
-        protected override string InsertDeleteAuditEvent(string tableName, string columns)
-        {
-            var updateable = _model.Tables.First(t => t.FullName == tableName).IsUpdateable;
-            return $"INSERT INTO Audit.{tableName} (AuditOp, {columns}{(updateable ? ", ModifiedBy, ModifiedUtc, ModifiedDate" : "")}) " +
-                   $"SELECT 'D', {columns}{(updateable ? ", @DeletedBy, SYSUTCDATETIME(), CAST(SYSUTCDATETIME() AS DATE)" : "")} FROM dbo.{tableName} WHERE ID = @DeleteID";
-        }
+        protected override string InsertDeleteAuditEvent(string tableName, string columns) =>
+            CopyDeletedRowToAudit("Audit." + tableName, "dbo." + tableName, tableName, columns, "SYSUTCDATETIME()", "CAST(SYSUTCDATETIME() AS DATE)");
     }
 }

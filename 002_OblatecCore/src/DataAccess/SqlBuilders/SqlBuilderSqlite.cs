@@ -1,4 +1,3 @@
-using System.Linq;
 using Oblatec.Core.DataAccess.Model;
 using Oblatec.Core.DataAccess.Queries;
 using Oblatec.Core.Infrastructure;
@@ -24,15 +23,7 @@ namespace Oblatec.Core.DataAccess.SqlBuilders
         protected override string ReplaceNull(string field, string replacementValue, bool isString = true) =>
             $"IFNULL({field}, {(isString ? "'" + replacementValue.Replace("'", "''") + "'" : replacementValue)})";
 
-        /// <summary>
-        /// Copies the row about to be deleted into its audit table with operation 'D', recording
-        /// who deleted it and when in the Modified columns where the table has them.
-        /// </summary>
-        protected override string InsertDeleteAuditEvent(string tableName, string columns)
-        {
-            var updateable = _model.Tables.First(t => t.FullName == tableName).IsUpdateable;
-            return $"INSERT INTO _Audit_{tableName} (AuditOp, {columns}{(updateable ? ", ModifiedBy, ModifiedUtc, ModifiedDate" : "")}) " +
-                   $"SELECT 'D', {columns}{(updateable ? ", @DeletedBy, strftime('%Y-%m-%d %H:%M:%f', 'now'), date('now')" : "")} FROM {tableName} WHERE ID = @DeleteID";
-        }
+        protected override string InsertDeleteAuditEvent(string tableName, string columns) =>
+            CopyDeletedRowToAudit("_Audit_" + tableName, tableName, tableName, columns, "strftime('%Y-%m-%d %H:%M:%f', 'now')", "date('now')");
     }
 }
