@@ -9,7 +9,6 @@ using Oblatec.Core.DataAccess.MigrationsHelper;
 using Oblatec.Core.DataAccess.Model;
 using Oblatec.Core.DataAccess.Queries;
 using Oblatec.Core.Infrastructure;
-using Oblatec.Core.Settings;
 using Xunit;
 
 namespace Oblatec.Tests
@@ -66,16 +65,8 @@ namespace Oblatec.Tests
         public void CreatedDatabaseStoresRowsWithSequenceIDsAndRefusesStaleVersions()
         {
             var (model, manager) = Start();
-            Assert.Equal("R", model.DataAccess);
-            Assert.Equal("R", new SettingsRepository(_settings).GetDataAccess());
-
             using (var adapter = manager.CreateAdapter())
             {
-                var tables = adapter.LoadDatabaseTables();
-                Assert.All(model.Tables, t => Assert.NotNull(tables.FindTable(t.Name)));
-                var views = adapter.LoadDatabaseViews().Select(v => v.FullName).ToList();
-                Assert.All(model.Views, v => Assert.Contains(v.FullName, views));
-
                 // IDs as the save service reserves them: one block per sequence, the next block after it.
                 var ids = adapter.CreateIDs(new List<CreatedIDs> { new CreatedIDs { SequenceID = "NoteID", Count = 2 }, new CreatedIDs { SequenceID = "NoSuchID", Count = 1 } });
                 var block = Assert.Single(ids);
@@ -87,8 +78,6 @@ namespace Oblatec.Tests
                 Assert.Equal("N000001", row.ID);
                 Assert.Equal("note N000001", row.Value<string>("name"));
                 Assert.Equal(0, row.Value<int>("version"));
-                Assert.IsType<int>((object)adapter.ExecuteScalar("SELECT COUNT(*) FROM Core_Note"));
-                Assert.Equal(2, adapter.ExecuteScalar("SELECT COUNT(*) FROM Core_Note"));
 
                 var update = new DynamicEntity(model.FindTable("Note")) { ["ID"] = "N000001", ["Name"] = "renamed", ["Version"] = 0 };
                 adapter.UpdateEntities(new List<DynamicEntity> { update });

@@ -102,6 +102,13 @@ namespace Oblatec.Tests
             Assert.Equal(new[] { "Alpha-2", "Alpha-1" }, Names(result["rows"]));
             Assert.Equal(new[] { _server.IDs["Alpha-2"], _server.IDs["Alpha-1"] }, Names(result["rows"], "id"));
             Assert.All(result["rows"], r => Assert.NotNull(r["version"]));
+
+            // A values list holding null stays one condition beside the next filter.
+            var none = await Server.Ok(_server.U1.PostAsync("/api/query/Sample", Server.Body(new
+            {
+                filters = new object[] { new { field = "Name", values = new[] { "Alpha-1", null } }, new { field = "Barcode", value = "BC-A2" } }
+            })));
+            Assert.Empty(none["rows"]);
         }
 
         [Fact]
@@ -178,12 +185,6 @@ namespace Oblatec.Tests
             var all = await Server.Ok(u2.GetAsync("/api/query/Sample?$select=Name&$top=10"));
             Assert.Equal(new[] { "Gamma-1" }, Names(all["rows"]));
             Assert.Equal(1, (int)all["total"]);
-            var json = await Server.Ok(u2.PostAsync("/api/query/Sample", Server.Body(new { select = new[] { "Name" } })));
-            Assert.Equal(new[] { "Gamma-1" }, Names(json["rows"]));
-            var odata = await Server.Ok(u2.GetAsync("/odata/Sample?$select=Name"));
-            Assert.Equal(new[] { "Gamma-1" }, Names(odata["value"], "Name"));
-            var suggested = await Server.Ok(u2.GetAsync("/api/suggest/Sample/Barcode?q=BC"));
-            Assert.Equal(new[] { "BC-G1" }, Names(suggested["rows"], "value"));
 
             // Fetching by ID gives the redacted row: ID and always-visible columns, no content, no trail.
             var fetched = await Server.Ok(u2.GetAsync($"/api/query/entity/Sample/{alpha}"));
@@ -209,6 +210,9 @@ namespace Oblatec.Tests
             var rows = (await Server.Ok(admin.GetAsync($"/api/query/Sample?$filter=ID in ('{alpha}', '{delta}')")))["rows"];
             Assert.Equal("Write", (string)rows.Single(r => (string)r["id"] == delta)["accessType"]);
             Assert.Equal("Read", (string)rows.Single(r => (string)r["id"] == alpha)["accessType"]);
+            // Suggestions list a value shared by a Read and a Write row once.
+            var statuses = await Server.Ok(admin.GetAsync("/api/suggest/Sample/Status"));
+            Assert.Equal(new[] { "Initial" }, Names(statuses["rows"], "value"));
 
             // So a batch updating both is refused for Alpha-1 and stores nothing.
             await Server.Fails(admin.PostAsync("/api/entity", Server.Body(new

@@ -59,9 +59,10 @@ namespace Oblatec.Tests
             var download = await admin.GetAsync($"/api/file/{fileID}");
             Assert.Equal(content, await download.Content.ReadAsByteArrayAsync());
             Assert.Equal("text/plain", download.Content.Headers.ContentType.MediaType);
-            // A '?' value and a lookup alias find the project by name.
+            // '?' values and a lookup alias find the project by name, also twice in one batch.
             var projectID = (string)Saved(answer, "prj")["id"];
-            Assert.Equal(projectID, (string)(await Save(admin, new { eClass = "Sample", projectID = "?Batch project" }))[0]["projectID"]);
+            var lookedUp = await Save(admin, new { eClass = "Sample", idAlias = "q1", projectID = "?Batch project" }, new { eClass = "Sample", idAlias = "q2", projectID = "?Batch project" });
+            Assert.Equal(new[] { projectID, projectID }, new[] { Saved(lookedUp, "q1"), Saved(lookedUp, "q2") }.Select(s => (string)s["projectID"]));
             var looked = await Server.Ok(admin.PostAsync("/api/entity", Server.Body(new
             {
                 entities = new[] { new { eClass = "Sample", projectID = "#p" } },
@@ -143,6 +144,8 @@ namespace Oblatec.Tests
             Assert.Equal(new[] { well + "A03", well + "B12" }, wells.Select(w => (string)w["id"]).OrderBy(i => i));
             var plate = await Server.Ok(admin.GetAsync($"/api/query/entity/Plate/{plateID}"));
             Assert.Equal(new[] { well + "A03", well + "B12" }, plate["sampleInfo"]["Wells"].Select(w => (string)w["SampleID"]));
+            // A well added later to the stored plate takes its ID the same way.
+            Assert.Equal(well + "B05", (string)(await Save(admin, new { eClass = "Sample", format = "Well", plateID, posRow = 2, posCol = 5 }))[0]["id"]);
 
             var child = await Server.Ok(admin.GetAsync($"/api/query/entity/Sample/{Saved(answer, "child")["id"]}"));
             Assert.Equal("Stock", (string)child["name"]);
@@ -174,6 +177,9 @@ namespace Oblatec.Tests
             var inputs = await Rows(admin, "StepInput", $"stepID eq '{Saved(answer, "step")["id"]}'");
             Assert.Equal(new[] { (sampleID, 1), ((string)Saved(answer, "new")["id"], 2) },
                 inputs.Select(i => ((string)i["id"], (int)i["sortIndex"])).OrderBy(i => i.Item2));
+            // A fetched input lists the step it is used in.
+            var usedIn = (await Server.Ok(admin.GetAsync($"/api/query/entity/Sample/{sampleID}")))["usedIn"];
+            Assert.Equal((string)Saved(answer, "step")["id"], (string)Assert.Single(usedIn)["id"]);
         }
 
         [Fact]

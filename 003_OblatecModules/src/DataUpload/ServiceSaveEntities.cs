@@ -426,10 +426,7 @@ namespace Oblatec.Modules.DataUpload
                 }
                 if (!string.IsNullOrEmpty(column?.ForeignKeyTo) && !string.IsNullOrEmpty(value.Value<string>()) && value.Value<string>().StartsWith("?"))
                 {
-                    // _idCounter is not incremented here. The key only stays unique while the
-                    // column name or the counter differs, and Dictionary.Add throws on a repeated
-                    // key.
-                    var id = "#" + column.Name + _idCounter;
+                    var id = "#" + column.Name + _idCounter++;
                     _lookups.Add(id, new DynamicEntity(Model.FindTable(column.ForeignKeyTo))
                     {
                         {"Name", value.Value<string>().Substring(1)}
@@ -628,8 +625,8 @@ namespace Oblatec.Modules.DataUpload
             var entities = new List<DynamicEntity>(entitiesToInsert);
             entities.AddRange(entitiesToUpdate);
             // The map is reversed so each saved entity can report the alias it was posted under.
-            // ToDictionary throws if two aliases resolve to the same ID.
-            var reversed = _idAliases.ToDictionary(x => x.Value, x => x.Key);
+            // Two lookups may resolve to the same ID; the first alias is kept.
+            var reversed = _idAliases.GroupBy(x => x.Value).ToDictionary(g => g.Key, g => g.First().Key);
             foreach (var entity in entities.Where(e => !string.IsNullOrEmpty(e.ID) && reversed.ContainsKey(e.ID)))
             {
                 if (reversed.ContainsKey(entity.ID))

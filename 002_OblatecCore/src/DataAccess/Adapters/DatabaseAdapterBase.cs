@@ -372,7 +372,7 @@ namespace Oblatec.Core.DataAccess.Adapters {
                                     JOIN WFM_Step AS s ON s.ID = si.StepID 
                                    WHERE si.EntityID = @entityID AND si.EntityClass LIKE @entityClass
                                 ORDER BY si.SortIndex";
-				subject["usedIn"] = ReadDataFromSql(new QueryDefinition {View = _model.FindTable("StepInput")}, stepInputSql, fileParams).Rows;
+				subject["usedIn"] = ReadDataFromSql(new QueryDefinition {View = _model.FindTable("Step")}, stepInputSql, fileParams).Rows;
 			}
 
 			// Load children

@@ -121,7 +121,7 @@ namespace Oblatec.Core.DataAccess.SqlBuilders
 
             //Create SQL
             selectClause = GenerateSelect();
-            var sql = GenerateFromJoinWhere(selectClause);
+            var sql = GenerateFromJoinWhere(selectClause, !_query.IsDistinct);
             var fullSql = new StringBuilder();
             fullSql.Append(sql);
 
@@ -206,7 +206,7 @@ namespace Oblatec.Core.DataAccess.SqlBuilders
 
         /// <summary>
         /// Builds CTEs: acl (rule sources), ent (filtered view rows), accessTypes (per-row access),
-        /// then the caller's SELECT over ent plus, unless it counts, each row's AccessType.
+        /// then the caller's SELECT over ent plus, unless it counts or is distinct, each row's AccessType.
         /// </summary>
         private string GenerateFromJoinWhere(string select, bool withAccessType = true)
         {

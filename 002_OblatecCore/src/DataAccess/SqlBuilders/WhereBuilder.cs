@@ -147,6 +147,8 @@ namespace Oblatec.Core.DataAccess.SqlBuilders
             // extra parameters.
             var values = filter.Values.Where(v => v != null).Distinct().ToList();
 
+            // Bracketed, so an OR IS NULL below stays inside this filter.
+            sql.Append("(");
             // Only include IN when there are values
             if (values.Count > 0)
             {
@@ -167,12 +169,11 @@ namespace Oblatec.Core.DataAccess.SqlBuilders
             // Include NULL when included in values collection
             if (filter.Values.Contains(null))
             {
-                // Values of {"a", null} give "f IN (@f0x) OR f IS NULL" with no surrounding
-                // brackets, so precedence depends on enclosing parentheses.
                 if (values.Count > 0)
                     sql.Append(" OR ");
                 AddIsNull(filter, sql);
             }
+            sql.Append(")");
         }
 
         private void AddWhereNotIn(QueryDefinition.Filter filter, StringBuilder sql)

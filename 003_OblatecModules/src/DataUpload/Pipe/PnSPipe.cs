@@ -42,9 +42,8 @@ namespace Oblatec.Modules.DataUpload.Pipe
                 var plateID = e.Value<string>("plateID");
                 if (string.IsNullOrEmpty(plateID))
                     continue;
-                // The plate alias must already be in the map, so this assumes plate aliases were
-                // resolved before sample aliases; a missing key throws KeyNotFoundException.
-                plateID = aliases[plateID];
+                // A plate alias is resolved through the map; a plate that already exists keeps its ID.
+                plateID = aliases.GetValueOrDefault(plateID, plateID);
                 // The first character of the plate ID is swapped for "S" and the well position
                 // appended, so each well ID follows from its plate ID plus row and column.
                 aliases[e.ID] = "S" + plateID.Substring(1) + Well.Format(e.Value<int>("posRow"), e.Value<int>("posCol"));

@@ -225,7 +225,7 @@ namespace Oblatec.Core.DataAccess.Model.CodeGen
                 {
                     //need to update null entries with some sort of value
                     string updateValue = string.IsNullOrEmpty(newColumn.UpgradeDefaultValue) ? newColumn.DefaultValue : newColumn.UpgradeDefaultValue;
-                    sb.AppendLine("UPDATE " + newColumn.Table.FullName + " SET " + newColumn.Name + " = " + updateValue);
+                    sb.AppendLine("UPDATE " + newColumn.Table.FullName + " SET " + newColumn.Name + " = " + updateValue + " WHERE " + newColumn.Name + " IS NULL");
                     sb.AppendLine("SQL_STATEMENT_SEPARATOR");
                 }
 
