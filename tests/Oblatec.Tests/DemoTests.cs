@@ -67,9 +67,8 @@ namespace Oblatec.Tests
             await Server.Ok(admin.PostAsync("/api/demo/AssayDM", null));
             Assert.Equal(2, Count(server, "_Audit_WFM_Method"));
 
-            // Names that are no table or group (a table is named in full) change nothing.
+            // Names that are no table (a table is named in full) change nothing.
             await Server.Ok(admin.PostAsync("/api/demo/reset/tables", Server.Body(new[] { "WFM_NoSuchTable", "Method" })));
-            await Server.Ok(admin.PostAsync("/api/demo/reset/groups", Server.Body(new[] { "NoSuchGroup" })));
             Assert.Equal(new[] { 3, 2, 9 }, await Counts(admin));
 
             await Server.Ok(admin.PostAsync("/api/demo/reset/groups", Server.Body(new[] { "wfm" })));

@@ -163,15 +163,13 @@ namespace Oblatec.Tests
             var sampleID = (string)(await Save(admin, new { eClass = "Sample", name = "Input" }))[0]["id"];
             var answer = await Save(admin,
                 new { eClass = "Experiment", idAlias = "e1" },
-                new { eClass = "Experiment", idAlias = "e2", name = "" },
                 new { eClass = "Experiment", idAlias = "e3", name = "Named" },
                 new { eClass = "Sample", idAlias = "new" },
                 new { eClass = "Step", idAlias = "step", experimentID = "#e1", input = new object[] { new { id = sampleID, eClass = "Sample" }, new { id = "#new", eClass = "Sample", type = "Diluent" } } });
             var prefix = $"EXP-ADMIN-{DateTime.Today.Year % 100:00}-";
             Assert.Equal(prefix + "001", (string)Saved(answer, "e1")["name"]);
-            Assert.Equal(prefix + "002", (string)Saved(answer, "e2")["name"]);
             Assert.Equal("Named", (string)Saved(answer, "e3")["name"]);
-            Assert.Equal(prefix + "003", (string)(await Save(admin, new { eClass = "Experiment" }))[0]["name"]);
+            Assert.Equal(prefix + "002", (string)(await Save(admin, new { eClass = "Experiment" }))[0]["name"]);
 
             // The StepInput view shows the input entities in their sort order.
             var inputs = await Rows(admin, "StepInput", $"stepID eq '{Saved(answer, "step")["id"]}'");

@@ -64,14 +64,9 @@ namespace Oblatec.Core.DataAccess
     {
         public string ID { get; set; }
         public string Status { get; set; } = "Initial";
-        public string DisplayID { get; set; }
         public string Name { get; set; }
         public string DepartmentID { get; set; }
         public string Type { get; set; } = "Other";
-        public string Attributes { get; set; }
-        public string Tags { get; set; }
-        public string Description { get; set; }
-        public string UserID { get; set; }
         public string ExternalURI { get; set; }
         public string ExternalID { get; set; }
         public string ExternalSystem { get; set; }

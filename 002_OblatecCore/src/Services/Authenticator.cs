@@ -10,15 +10,11 @@ namespace Oblatec.Core.Services
     /// </summary>
     public class Authenticator
     {
-        private readonly OblatecSettings _settings;
         private readonly ICurrentUserAccessor _currentUserAccessor;
-        private readonly IOblatecUserManager _userManager;
 
         public Authenticator(OblatecSettings settings, ICurrentUserAccessor currentUserAccessor, IOblatecUserManager userManager)
         {
-            _settings = settings;
             _currentUserAccessor = currentUserAccessor;
-            _userManager = userManager;
         }
 
         public bool ValidateCode(string code)

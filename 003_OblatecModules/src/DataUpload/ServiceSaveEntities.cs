@@ -158,7 +158,10 @@ namespace Oblatec.Modules.DataUpload
             var entitiesIds = new List<DynamicEntity>();
             foreach (JObject entityJson in json)
             {
-                string id = entityJson.GetValue("id", StringComparison.OrdinalIgnoreCase)?.Value<string>() ?? (entityJson.GetValue("idAlias", StringComparison.OrdinalIgnoreCase)?.Value<string>() is string idAlias ? "#" + idAlias.TrimStart('#') : null);
+                string id = entityJson.GetValue("id", StringComparison.OrdinalIgnoreCase)?.Value<string>();
+                string idAlias = entityJson.GetValue("idAlias", StringComparison.OrdinalIgnoreCase)?.Value<string>();
+                if (id == null && idAlias != null)
+                    id = "#" + idAlias.TrimStart('#');
                 string eClass = entityJson.GetValue("eClass", StringComparison.OrdinalIgnoreCase)?.Value<string>();
                 if (string.IsNullOrEmpty(eClass))
                 {

@@ -13,13 +13,11 @@ namespace Oblatec.Modules.Files
     public class FileManager
     {
         private readonly OblatecDBContext _db;
-        private readonly IDataAccessManager _dam;
         private readonly IFileStorageProvider _storage;
 
         public FileManager(OblatecDBContext db, OblatecSettings.FileStorageSettings fileStorage, IDataAccessManager dam)
         {
             _db = db;
-            _dam = dam;
             _storage = new FolderFileStorageProvider(fileStorage.Path);
         }
 

@@ -12,10 +12,6 @@ namespace Oblatec.Core.DataAccess.Adapters
     /// </summary>
     public interface IDatabaseAdapter : IDisposable
     {
-        IDbConnection Connection { get; }
-        IDbTransaction Transaction { get; }
-        int CommandTimeout { get; set; }
-
         List<CreatedIDs> CreateIDs(List<CreatedIDs> requests);
         Datamodel LoadDatabaseTables();
         List<Datamodel.View> LoadDatabaseViews();

@@ -8,7 +8,6 @@ namespace Oblatec.Core.DataAccess.Model
     public class Sequence
     {
         public string ID { get; set; }
-        public int NextValue { get; set; } = 1;
         public string Prefix { get; set; }
         public int MinDigits { get; set; }
         public string Type { get; set; }
