@@ -145,6 +145,14 @@ namespace Oblatec.Tests
             Assert.Contains(mail["inlines"], i => (string)i["item1"] == "chart.png, image/png"
                 && Convert.FromBase64String((string)i["item2"]).SequenceEqual(new byte[] { 137, 80, 78, 71 }));
             Assert.Equal("raw.csv", (string)mail["attachments"].Single()["item1"]);
+
+            // A message of attachments alone has an empty body.
+            var attachmentsOnly = new BodyBuilder();
+            attachmentsOnly.Attachments.Add("only.csv", Encoding.UTF8.GetBytes("x"));
+            raw = new MemoryStream();
+            new MimeMessage(message.From, message.To, "Only", attachmentsOnly.ToMessageBody()).WriteTo(raw);
+            var only = await Server.Ok(admin.PostAsync("/api/email/mime", new ByteArrayContent(raw.ToArray())));
+            Assert.Equal(("", "only.csv"), ((string)only["body"], (string)only["attachments"].Single()["item1"]));
         }
     }
 }

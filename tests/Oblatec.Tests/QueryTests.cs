@@ -76,6 +76,13 @@ namespace Oblatec.Tests
 
             var error = await Server.Fails(u1.GetAsync("/api/query/Sample?$filter=Nope eq 'x'"), 400);
             Assert.Contains("'ent.Nope. ' was not found in the view 'Sample'", (string)error["message"]);
+
+            // Quoted text is one value: " and " in it splits no clause and 'null' is text; ne null keeps the rows with a value.
+            await _server.Save(u1, ("Pepper and cumin", "null"));
+            var quoted = await Server.Ok(u1.GetAsync("/api/query/Sample?$filter=Barcode eq 'null' and Name eq 'Pepper and cumin'"));
+            Assert.Equal(new[] { "Pepper and cumin" }, Names(quoted["rows"]));
+            Assert.Equal(2, (int)(await Server.Ok(u1.GetAsync("/api/query/Sample?$filter=Barcode ne null and startswith(Name,'Al')")))["total"]);
+            Assert.Equal("$top must be a whole number: ten", (string)(await Server.Fails(u1.GetAsync("/api/query/Sample?$top=ten"), 400))["message"]);
         }
 
         [Fact]
@@ -109,6 +116,13 @@ namespace Oblatec.Tests
                 filters = new object[] { new { field = "Name", values = new[] { "Alpha-1", null } }, new { field = "Barcode", value = "BC-A2" } }
             })));
             Assert.Empty(none["rows"]);
+
+            // An IN list and ten more filters on the same field give each parameter its own name.
+            var many = await Server.Ok(_server.U1.PostAsync("/api/query/Sample", Server.Body(new
+            {
+                filters = new object[] { new { field = "Name", values = new[] { "Alpha-1", "Alpha-2" } } }.Concat(Enumerable.Repeat(new { field = "Name", op = "startswith", value = "Al" }, 10))
+            })));
+            Assert.Equal(new[] { "Alpha-1", "Alpha-2" }, Names(many["rows"]).OrderBy(n => n));
         }
 
         [Fact]

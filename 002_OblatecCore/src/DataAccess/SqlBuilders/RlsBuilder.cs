@@ -79,7 +79,7 @@ namespace Oblatec.Core.DataAccess.SqlBuilders
             string projectJoin = $"EXISTS(SELECT * FROM {view.FullName}_Project p WHERE p.EntityID = ent.ID AND p.ProjectID = acl.ProjectID)";
             // A view with a projectid column, or a table with a "Single" project association,
             // matches the project directly on the entity row.
-            if ((table == null && view.Columns.Any(c => c.NameLC == "projectid")) || (table != null && table.ProjectAssocation.Equals("Single", StringComparison.InvariantCultureIgnoreCase)))
+            if ((table == null && view.Columns.Any(c => c.NameLC == "projectid")) || (table != null && string.Equals(table.ProjectAssocation, "Single", StringComparison.InvariantCultureIgnoreCase)))
             {
                 projectJoin = "ent.ProjectID = acl.ProjectID";
             }

@@ -230,18 +230,21 @@ namespace Oblatec.Core.DataAccess.SqlBuilders
                 AddParameter("XRefFromID", _query.XRefFromID, xrefSql, DbType.AnsiString);
             }
 
-            // To
+            // To; beside a from-ID it joins a second cross reference under its own alias
             if (!string.IsNullOrEmpty(_query.XRefToID))
             {
-                sql.AppendLine("JOIN Core_XRef AS xref ON xref.FromID = ent.ID");
-                xrefSql.Append("xref.ToID = ");
+                var alias = xrefSql.Length > 0 ? "xrefTo" : "xref";
+                sql.AppendLine($"JOIN Core_XRef AS {alias} ON {alias}.FromID = ent.ID");
+                xrefSql.Append((xrefSql.Length > 0 ? " AND " : "") + $"{alias}.ToID = ");
                 AddParameter("XRefToID", _query.XRefToID, xrefSql, DbType.AnsiString);
             }
 
-            // Type
+            // Type (of the first joined cross reference); alone, any cross reference of the row
             if (!string.IsNullOrEmpty(_query.XRefType))
             {
-                xrefSql.Append(" AND xref.Type = ");
+                if (xrefSql.Length == 0)
+                    sql.AppendLine("JOIN Core_XRef AS xref ON xref.FromID = ent.ID OR xref.ToID = ent.ID");
+                xrefSql.Append((xrefSql.Length > 0 ? " AND " : "") + "xref.Type = ");
                 AddParameter("XRefType", _query.XRefType, xrefSql, DbType.AnsiString);
             }
 

@@ -158,8 +158,8 @@ namespace Oblatec.Core.DataAccess.SqlBuilders
                 {
                     if (i > 0)
                         sql.Append(", ");
-                    // Loop index goes into the name between field name and list position, e.g.
-                    // @Status0 then @Status1 after existing entries.
+                    // Loop index goes into the name between field name and parameter position, e.g.
+                    // @Status0_2 then @Status1_3 after existing entries.
                     AddParameter(filter.Field, values[i], sql, i.ToString());
                 }
 
@@ -184,15 +184,31 @@ namespace Oblatec.Core.DataAccess.SqlBuilders
                 return;
             }
 
-            sql.Append(GetField(filter.Field) + " NOT IN (");
+            // As in AddWhereIn, nulls are split out: NOT IN with a NULL element never matches, so
+            // a null in the list becomes IS NOT NULL.
+            var values = filter.Values.Where(v => v != null).ToList();
 
-            for (int i = 0; i < filter.Values.Count; i++)
+            sql.Append("(");
+            if (values.Count > 0)
             {
-                if (i > 0)
-                    sql.Append(", ");
-                AddParameter(filter.Field, filter.Values[i], sql, i.ToString());
+                sql.Append(GetField(filter.Field) + " NOT IN (");
+
+                for (int i = 0; i < values.Count; i++)
+                {
+                    if (i > 0)
+                        sql.Append(", ");
+                    AddParameter(filter.Field, values[i], sql, i.ToString());
+                }
+
+                sql.Append(")");
             }
 
+            if (filter.Values.Contains(null))
+            {
+                if (values.Count > 0)
+                    sql.Append(" AND ");
+                sql.Append(GetField(filter.Field) + " IS NOT NULL");
+            }
             sql.Append(")");
         }
 
@@ -223,8 +239,8 @@ namespace Oblatec.Core.DataAccess.SqlBuilders
 
         private void AddWhereEquals(QueryDefinition.Filter filter, StringBuilder sql)
         {
-            // Equality with NULL never matches in SQL, so a null value is turned into IS NULL. The
-            // not-equal and comparison operators have no such handling.
+            // Equality with NULL never matches in SQL, so a null value is turned into IS NULL (and
+            // not-equal into IS NOT NULL). The comparison operators have no such handling.
             if (filter.Value == null)
             {
                 sql.Append(GetField(filter.Field) + " IS NULL");
@@ -236,6 +252,11 @@ namespace Oblatec.Core.DataAccess.SqlBuilders
 
         private void AddWhereNotEquals(QueryDefinition.Filter filter, StringBuilder sql)
         {
+            if (filter.Value == null)
+            {
+                sql.Append(GetField(filter.Field) + " IS NOT NULL");
+                return;
+            }
             sql.Append(GetField(filter.Field) + " <> ");
             AddParameter(filter.Field, filter.Value, sql);
         }
@@ -255,10 +276,10 @@ namespace Oblatec.Core.DataAccess.SqlBuilders
             {
                 if (index > 0)
                     index = index / 2;
-                sql.Append($"@{field.Name}{additionalIndex}{index}");
+                sql.Append($"@{field.Name}{additionalIndex}_{index}");
                 _parameters.Add(new QueryDefinition.FieldParameter
                 {
-                    Name = $"@{field.Name}{additionalIndex}{index}",
+                    Name = $"@{field.Name}{additionalIndex}_{index}",
                     DbType = field.DbType
                 });
             }

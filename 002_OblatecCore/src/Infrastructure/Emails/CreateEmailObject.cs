@@ -65,7 +65,8 @@ namespace Oblatec.Core.Infrastructure.Emails
             if (message == null)
                 return null;
 
-            var body = message.HtmlBody == null ? message.TextBody : message.HtmlBody;
+            // A message of attachments alone has neither body; its body is empty.
+            var body = (message.HtmlBody == null ? message.TextBody : message.HtmlBody) ?? "";
             body = body.Replace($"\\", $"\\\\"); //C# adds a \ and the quote is translated, so we add 2.
             body = body.Replace('"', '\'');
 

@@ -65,8 +65,9 @@ namespace Oblatec.Core.Infrastructure.Messaging
 
             string postData = $"From=%2B15555550100&To={WebUtility.UrlEncode(user.Phone)}&Body={WebUtility.UrlEncode(message)}";
             byte[] data = Encoding.UTF8.GetBytes(postData);
-            (await request.GetRequestStreamAsync()).Write(data, 0, data.Length);
-            await request.GetResponseAsync();
+            using (var stream = await request.GetRequestStreamAsync())
+                stream.Write(data, 0, data.Length);
+            using (await request.GetResponseAsync()) { }
         }
 
         public static async Task SendEmailAsync(string toName, string toEmail, string subject, string content, OblatecSettings.MailSettings settings)

@@ -40,7 +40,10 @@ namespace Oblatec.Core.Infrastructure.UserManagement
 
             string query = userIDOrEmailOrPhoneOrAlias;
             var cachedList = GetCachedList();
-            User cachedUser = cachedList.FirstOrDefault(u => 
+            User cachedUser;
+            // The cached list is shared by all requests, so it is read and changed under its lock.
+            lock (cachedList)
+                cachedUser = cachedList.FirstOrDefault(u => 
                                                     u.ID.Equals(query, StringComparison.InvariantCultureIgnoreCase)
                                                     || u.Email.Equals(query, StringComparison.InvariantCultureIgnoreCase)
                                                     || query.Equals(u.Alias, StringComparison.InvariantCultureIgnoreCase)
@@ -59,7 +62,8 @@ namespace Oblatec.Core.Infrastructure.UserManagement
                     if (cachedUser != null)
                     {
                         RefreshProperties(cachedUser, db);
-                        cachedList.Add(cachedUser);
+                        lock (cachedList)
+                            cachedList.Add(cachedUser);
                     }
                 }
             }
@@ -199,9 +203,11 @@ namespace Oblatec.Core.Infrastructure.UserManagement
         }
         public void Refresh(IEnumerable<string> userIds) {
             var cached = GetCachedList();
-            foreach (var userId in userIds) {
-                var cachedUser = cached.FirstOrDefault(u => u.ID.Equals(userId, StringComparison.InvariantCultureIgnoreCase));
-                cached.Remove(cachedUser);
+            lock (cached) {
+                foreach (var userId in userIds) {
+                    var cachedUser = cached.FirstOrDefault(u => u.ID.Equals(userId, StringComparison.InvariantCultureIgnoreCase));
+                    cached.Remove(cachedUser);
+                }
             }
         }
         private void RefreshProperties(User user, OblatecDBContext db) {

@@ -6,6 +6,7 @@ using System.Text.RegularExpressions;
 using Microsoft.Extensions.Primitives;
 
 using Oblatec.Core.DataAccess.Model;
+using Oblatec.Core.Infrastructure;
 
 namespace Oblatec.Core.DataAccess.Queries.Definitions
 {
@@ -53,11 +54,10 @@ namespace Oblatec.Core.DataAccess.Queries.Definitions
                     switch (param.Key)
                     {
                         case "$top":
-                            // int.Parse throws on a non-numeric $top or $skip.
-                            Fetch = int.Parse(value);
+                            Fetch = int.TryParse(value, out var top) ? top : throw new UserMessageException(ErrorCode.InvalidInput, "$top must be a whole number: " + value);
                             break;
                         case "$skip":
-                            Offset = int.Parse(value);
+                            Offset = int.TryParse(value, out var skip) ? skip : throw new UserMessageException(ErrorCode.InvalidInput, "$skip must be a whole number: " + value);
                             break;
                         case "$select":
                             Columns.AddRange(value.Replace(" ", "").Split(',').Select(x => GetField(x)));
@@ -75,9 +75,9 @@ namespace Oblatec.Core.DataAccess.Queries.Definitions
                             }
                             break;                            
                         case "$filter":
-                            // Only lower-case " and " splits clauses; "or" is not split, so a
-                            // clause containing it goes to GetFilter as one piece.
-                            var filters = value.Split(" and ").Select(x => x.Trim());
+                            // Only lower-case " and " outside quoted text splits clauses; "or" is
+                            // not split, so a clause containing it goes to GetFilter as one piece.
+                            var filters = Regex.Split(value, " and (?=(?:[^']*'[^']*')*[^']*$)").Select(x => x.Trim());
                             foreach (var filter in filters)
                             {                             
                                 // GetFilter returns null for a clause neither regex matches;
@@ -133,9 +133,9 @@ namespace Oblatec.Core.DataAccess.Queries.Definitions
                     {
                         value = value.Trim().TrimStart('\'').TrimEnd('\'');
                     }
-                    // The literal null, in any case, becomes a null value, so e.g. "Name eq null"
-                    // compares against null.
-                    if (value != null && value.ToLowerInvariant() == "null")
+                    // The unquoted literal null, in any case, becomes a null value, so e.g. "Name eq
+                    // null" compares against null while "Name eq 'null'" looks for the text.
+                    if (value != null && match.Groups[3].ToString().Trim().ToLowerInvariant() == "null")
                     {
                         value = null;
                     }
