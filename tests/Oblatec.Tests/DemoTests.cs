@@ -49,6 +49,7 @@ namespace Oblatec.Tests
             string FieldsOf(string method) => string.Join(",", fields.Where(f => (string)f["subjectID"] == methods[method]).Select(f => (string)f["name"]));
             Assert.Equal("pH,BatchNo,MaxActivity,HalfLife_S", FieldsOf("ActivityAssayHZY"));
             Assert.Equal("pH,EtOH_Conc,BatchNo,Solubility,Precipitate", FieldsOf("SolubilityAssay"));
+            Assert.All(fields.Where(f => (string)f["subjectID"] == methods["SolubilityAssay"]), f => Assert.Matches((string)f["labelRegex"], (string)f["name"]));
             Assert.Equal(9, fields.Count);
 
             // Seeding again is refused by the unique names, in one piece; an unknown demo is not found.

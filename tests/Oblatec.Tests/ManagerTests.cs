@@ -79,6 +79,9 @@ namespace Oblatec.Tests
             Assert.Equal(0, (int)moved["available"]);
             var sample = await Server.Ok(admin.GetAsync($"/api/query/entity/Sample/{s1}"));
             Assert.Equal(box, (string)sample["locationID"]);
+            var plate = (string)(await Save(admin, new { eClass = "Plate", name = "M-P" }))["id"];
+            var withPlate = await Server.Ok(admin.PostAsync($"/api/storage/locations/{box}/checkin", Server.Body(new[] { new { eClass = "Plate", id = plate } })));
+            Assert.Equal(0, (int)withPlate["available"]);
             var shelfTransactions = await Rows(admin, $"/api/query/StorageTransaction?$filter=LocationID eq '{shelf}'&$orderby=ID");
             Assert.Equal(new[] { "CheckIn", "CheckOut" }, shelfTransactions.Select(t => (string)t["type"]));
         }
@@ -108,6 +111,7 @@ namespace Oblatec.Tests
             Assert.Single(await Rows(user, url));
             await Server.Ok(admin.DeleteAsync($"/api/projects/{projectID}/access/D2"));
             Assert.Empty(await Rows(user, url));
+            Assert.Empty((await Server.Ok(admin.GetAsync("/api/users/P2")))["projectIDs"]);
             await Server.Fails(admin.DeleteAsync($"/api/projects/{projectID}/access/D2"), 404);
 
             await Server.Fails(user.DeleteAsync($"/api/projects/{projectID}"), 403);
@@ -126,6 +130,7 @@ namespace Oblatec.Tests
             var owner = await Server.Fails(admin.PostAsync($"/api/projects/{projectID}/access",
                 Server.Body(new { accessType = "Owner", departmentID = "D1" })), 400);
             Assert.Equal("accessType 'Owner' invalid", (string)owner["message"]);
+            await Server.Fails(admin.PostAsync($"/api/projects/{projectID}/access", Server.Body(new { accessType = " ", departmentID = "D1" })), 400);
             Assert.Empty(await Server.Ok(admin.GetAsync($"/api/projects/{projectID}/access")));
         }
 

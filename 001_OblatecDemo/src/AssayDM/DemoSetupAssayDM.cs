@@ -208,7 +208,7 @@ namespace Oblatec.Demo.AssayDM
   ""dataType"": ""Float"",
   ""mustValidate"": false,
   ""isRequired"": false,
-  ""labelRegex"": ""Max Activity"",
+  ""labelRegex"": ""Solubility"",
   ""inOrderForm"": false,
   ""inResultTemplate"": true
 },
@@ -224,7 +224,7 @@ namespace Oblatec.Demo.AssayDM
   ""dataType"": ""Text"",
   ""mustValidate"": false,
   ""isRequired"": false,
-  ""labelRegex"": ""Half Life (S)"",
+  ""labelRegex"": ""Precipitate"",
   ""inOrderForm"": false,
   ""inResultTemplate"": true
 }

@@ -123,7 +123,7 @@ namespace Oblatec.Modules.Manager
                     CheckWritePermission(projectId, a);
 
                     // An access type is required, plus either a user or a department.
-                    if (string.IsNullOrEmpty(accessType) || (string.IsNullOrEmpty(userID) && string.IsNullOrEmpty(departmentID)))
+                    if (string.IsNullOrWhiteSpace(accessType) || (string.IsNullOrEmpty(userID) && string.IsNullOrEmpty(departmentID)))
                     {
                         throw new UserMessageException(ErrorCode.MissingInput, "userID or departmentID or accessType missing from input");
                     }
@@ -205,6 +205,12 @@ namespace Oblatec.Modules.Manager
                     // Revoking access that does not exist is an error, not a silent no-op.
                     if (pam == null) throw new UserMessageException(ErrorCode.NotFound, "No access exists");
                     a.DeleteAssociatedRecord(pam.ID, "ProjectAccessMatrix");
+                    // As when granting, the affected users are refreshed so that they lose the
+                    // revoked rights.
+                    var users = new List<string> { pam.UserID };
+                    users.AddRange(db.Users.Where(u => pam.DepartmentID != null && u.DepartmentID == pam.DepartmentID).Select(u => u.ID));
+                    users.AddRange(db.DeptAccessMatrix.Where(d => pam.DepartmentID != null && d.DepartmentID == pam.DepartmentID).Select(u => u.UserID));
+                    _users.Refresh(users);
                 }
             }
         }

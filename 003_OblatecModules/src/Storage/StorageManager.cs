@@ -96,6 +96,9 @@ namespace Oblatec.Modules.Storage
                         JOIN Locations child ON parent.ID = child.LocationID
                 )
                 SELECT * FROM Locations";
+            // The adapter is disposed only when it was created here, also when the query throws.
+            // An adapter passed in by the caller stays open for the caller's further use.
+            using (disposeAdapter ? adapter : null)
             using (var reader = adapter.ExecuteReader(cte, "@id", locationID))
             {
                 while (reader.Read())
@@ -108,9 +111,6 @@ namespace Oblatec.Modules.Storage
                 }
             }
 
-            // The adapter is disposed only when it was created here. An adapter passed in by the
-            // caller stays open for the caller's further use.
-            if (disposeAdapter) adapter.Dispose();
             return result;
         }
 
@@ -250,10 +250,11 @@ namespace Oblatec.Modules.Storage
             var location = Get(locationID);
             var capacity = location["capacity"];
             var available = location["available"];
-            var itemsCount = items.Count();
+            // Only samples count toward occupancy, as in SetExtraProperties.
+            var itemsCount = items.Count(i => i.Table.FullName == "PnS_Sample");
             // Check-in is refused only when the location has a positive capacity and the free
             // count would drop below zero. Example: capacity 10, 8 samples already stored
-            // (available 2), checking in 3 items gives 2 - 3 = -1, so the request is rejected. A
+            // (available 2), checking in 3 samples gives 2 - 3 = -1, so the request is rejected. A
             // capacity of null or 0 means no limit is enforced.
             if (checkin && capacity != null && (int)capacity > 0 && available != null && (int)available - itemsCount < 0)
             {
@@ -266,7 +267,7 @@ namespace Oblatec.Modules.Storage
             if (capacity != null && (int)capacity > 0 && available != null)
             {
                 // For a check-out the subtraction is of a negative count, so available grows.
-                // Example: available 2 and 3 items checked out gives 2 - (-3) = 5. The returned
+                // Example: available 2 and 3 samples checked out gives 2 - (-3) = 5. The returned
                 // entity reflects the change without re-reading the database.
                 location["available"] = (int)available - (checkin ? itemsCount : -itemsCount);
             }
