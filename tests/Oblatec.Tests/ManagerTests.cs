@@ -98,6 +98,9 @@ namespace Oblatec.Tests
             await Server.Ok(admin.PostAsync($"/api/projects/{projectID}/access", Server.Body(new { accessType = "read", userID = "p2" })));
             Assert.Single(await Rows(user, url));
             await Server.Fails(user.GetAsync($"/api/projects/{projectID}/access"), 403);
+            // A user without a department gets no other user's grant.
+            var p3 = await Server.Ok(admin.PostAsync("/api/users", Server.Body(new { id = "P3", email = "p3@lab.example", name = "P3", isActive = true })));
+            Assert.Empty(p3["projectIDs"]);
 
             await Server.Ok(admin.PostAsync($"/api/projects/{projectID}/access", Server.Body(new { accessType = "wRITE", departmentID = "d2" })));
             var acl = (await Server.Ok(admin.GetAsync($"/api/projects/{projectID}/access"))).OrderBy(a => (string)a["accessType"]).ToList();

@@ -214,7 +214,7 @@ namespace Oblatec.Core.Infrastructure.UserManagement
             // Find all access matrix of the specified user
             user.RoleAccessMatrix = db.RoleAccessMatrix.Where(r => r.UserID == user.ID).ToList();
             user.DeptAccessMatrix = db.DeptAccessMatrix.Where(r => r.UserID == user.ID).ToList();
-            user.ProjectAccessMatrix = db.ProjectAccessMatrix.AsEnumerable().Where(r => r.UserID == user.ID || r.DepartmentID == user.DepartmentID || user.DeptAccessMatrix.Any(d => d.DepartmentID == r.DepartmentID)).ToList();
+            user.ProjectAccessMatrix = db.ProjectAccessMatrix.AsEnumerable().Where(r => r.UserID == user.ID || (r.DepartmentID != null && r.DepartmentID == user.DepartmentID) || user.DeptAccessMatrix.Any(d => d.DepartmentID == r.DepartmentID)).ToList();
 
             user.RefreshProperties();
         }
