@@ -121,6 +121,19 @@ namespace Oblatec.Tests
             using (var adapter = manager.CreateAdapter()) Assert.Null(adapter.LoadDatabaseTables().FindTable("Note").FindColumn("Grade"));
         }
 
+        [Fact]
+        public void DescriptionDropsCommentsRefusesStrayBracketsAndReadsProjectTagsInAnyCase()
+        {
+            var shipped = ShippedDescription();
+            var model = DatabaseMigrator.BuildModel(_settings, shipped.Replace("    Text HTML\n", "    # the body [HTML]\n    Text HTML NOTNULL# required\n")
+                .Replace("Project:Multi", "project:multi").Replace("Project:Single", "project:single"));
+            Assert.False(model.FindTable("Note").FindColumn("Text").AllowNull);
+            Assert.True(model.FindTable("Sample").HasColumn("ProjectID"));
+            Assert.NotNull(model.FindTable("Template_Project").FindColumn("EntityID"));
+            var refused = Assert.Throws<UserMessageException>(() => DatabaseMigrator.BuildModel(_settings, shipped.Replace("    Text HTML\n", "    Text HTML]\n")));
+            Assert.Equal("Missing opening bracket: [", refused.Message);
+        }
+
         public void Dispose()
         {
             SqliteConnection.ClearAllPools();

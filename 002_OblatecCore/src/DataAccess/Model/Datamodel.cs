@@ -109,8 +109,8 @@ namespace Oblatec.Core.DataAccess.Model
             // appear only through the ResultEntity rule.
             return new Datamodel
             {
-                Tables = Tables.Where(x => _allowedAccessScopes.Any(a => x.ReadAccessScope.Contains(a)) || _allowedAccessScopes.Any(a => x.WriteAccessScope.Contains(a)) || x.ClassInheritsFrom == RESULT_ENTITY).ToList(),
-                Views = Views.Where(x => _allowedAccessScopes.Any(a => x.ReadAccessScope.Contains(a))).ToList()
+                Tables = Tables.Where(x => _allowedAccessScopes.Any(a => x.ReadAccessScope != null && x.ReadAccessScope.Contains(a)) || _allowedAccessScopes.Any(a => x.WriteAccessScope != null && x.WriteAccessScope.Contains(a)) || x.ClassInheritsFrom == RESULT_ENTITY).ToList(),
+                Views = Views.Where(x => _allowedAccessScopes.Any(a => x.ReadAccessScope != null && x.ReadAccessScope.Contains(a))).ToList()
             };
         }
 
@@ -876,6 +876,7 @@ namespace Oblatec.Core.DataAccess.Model
             private string _name;
             private string _group;
             private string _appPrefix;
+            private string _baseName;
 
             #endregion
 
@@ -888,8 +889,9 @@ namespace Oblatec.Core.DataAccess.Model
             {
                 if (newName != null)
                 {
-                    _name = newName;
+                    _baseName = newName;
                 }
+                _name = _baseName;
                 if (!string.IsNullOrEmpty(AppPrefix))
                 {
                     _name = AppPrefix + "_" + _name;

@@ -167,7 +167,7 @@ namespace Oblatec.Core.DataAccess.Model
                 string projectAssocation = table.ProjectAssocation;
                 // Multi creates a separate link table "<Name>_Project" whose master ID points back
                 // to this table; Single puts a nullable ProjectID on the table itself.
-                if (projectAssocation == "Multi")
+                if (string.Equals(projectAssocation, "Multi", StringComparison.InvariantCultureIgnoreCase))
                 {
                     Datamodel.Table table1 = new Datamodel.Table(string.Concat(table.Name, "_Project"))
                     {
@@ -191,7 +191,7 @@ namespace Oblatec.Core.DataAccess.Model
                     // only after the loop has finished enumerating it.
                     tables1.Add(table1);
                 }
-                else if (projectAssocation == "Single")
+                else if (string.Equals(projectAssocation, "Single", StringComparison.InvariantCultureIgnoreCase))
                 {
                     table.Columns.Add(new Datamodel.Column(table, "ProjectID", "VARCHAR(30)", true, false, false, "Project", false));
                 }

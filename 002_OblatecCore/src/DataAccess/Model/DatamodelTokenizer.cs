@@ -34,15 +34,24 @@ namespace Oblatec.Core.DataAccess.Model
                 while (enumerator1.MoveNext())
                 {
                     char current = enumerator1.Current;
+                    if (this.isInComment && this.bracketDepth == 0 && current != '\n' && current != '\r')
+                    {
+                        // Comment text is dropped up to the end of the line, brackets included.
+                        continue;
+                    }
                     if (current == ']')
                     {
                         if (this.currentToken == null || !this.currentToken.Text.EndsWith("\\"))
                         {
                             // The outermost brackets are dropped and nested ones are kept, e.g.
-                            // "[a [b] c]" yields "a [b] c". Extra closing brackets push the depth
-                            // below zero, and later brackets then balance against that.
+                            // "[a [b] c]" yields "a [b] c". A closing bracket without an opening
+                            // one is refused, as a missing closing bracket is.
                             this.bracketDepth--;
-                            if (this.bracketDepth <= 0)
+                            if (this.bracketDepth < 0)
+                            {
+                                throw new UserMessageException(ErrorCode.INPUT_MISSING, "Missing opening bracket: [", "");
+                            }
+                            if (this.bracketDepth == 0)
                             {
                                 continue;
                             }
@@ -68,13 +77,6 @@ namespace Oblatec.Core.DataAccess.Model
                         else if (current == '\n' || current == '\r')
                         {
                             this.FinishLine();
-                        }
-                        else if (this.isInComment)
-                        {
-                            // Comment text is still collected, but into a token that is removed
-                            // when the comment starts with "//"; after '#' the text becomes an
-                            // ordinary token.
-                            this.AddChar(current);
                         }
                         else if (char.IsWhiteSpace(current))
                         {
@@ -124,8 +126,8 @@ namespace Oblatec.Core.DataAccess.Model
             }
             DatamodelTokenizer.Token token = this.currentToken;
             token.Text += c.ToString();
-            // The "//" token is removed from the line, but characters after it are added to the
-            // same detached token, so the rest of the line never reaches the output.
+            // The "//" token is removed from the line, and the rest of the line is dropped as
+            // comment text.
             if (this.currentToken.Text.StartsWith("//"))
             {
                 this.isInComment = true;
