@@ -1,5 +1,3 @@
-using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Oblatec.Core.DataAccess.MigrationsHelper;
@@ -52,13 +50,22 @@ namespace Oblatec.Tests
         }
 
         [Fact]
-        public void MakingAColumnNotNullFillsOnlyItsNulls()
+        public void UpgradedColumnsFillOnlyTheirNullsAndKeepADefaultEach()
         {
-            var upgraded = DatabaseMigrator.BuildModel(_settings, DataLayerTests.ShippedDescription().Replace("    Text HTML\n", "    Text HTML NOTNULL UpgradeDefault:''\n"));
-            var altered = Tuple.Create(_model.FindTable("Note").FindColumn("Text"), upgraded.FindTable("Note").FindColumn("Text"));
-            var statements = Statements(new DatamodelCodegenSqlServer(_settings).GenerateAlterColumns(new List<Tuple<Datamodel.Column, Datamodel.Column>> { altered }));
+            var upgraded = DatabaseMigrator.BuildModel(_settings, DataLayerTests.ShippedDescription()
+                .Replace("    SubjectClass VARCHAR(100)\n    SubjectID VARCHAR(30)\n    Text HTML\n", "    SubjectClass VARCHAR(100) NOTNULL Default:''\n    SubjectID VARCHAR(30) NOTNULL Default:''\n    Text HTML NOTNULL UpgradeDefault:''\n")
+                .Replace("    Prefix VARCHAR(30) NOTNULL Default:''\n", "    Prefix VARCHAR(50) NOTNULL Default:''\n")
+                .Replace("    Format VARCHAR(30)\n    PlateID FK:Plate\n", "    Format CHAR(30)\n    PlateID FK:Plate\n"));
+            // Compared without an adapter, as by default, tables count as holding rows.
+            var differences = new DatamodelDifferences(upgraded, _model);
+            Assert.Contains("Cannot change from VARCHAR to CHAR, because table is not empty: column: Format in table: PnS_Sample", differences.Errors);
+            var statements = Statements(new DatamodelCodegenSqlServer(_settings).GenerateAlterColumns(differences.DifferentColumns));
             Assert.Contains("UPDATE Core_Note SET Text = '' WHERE Text IS NULL", statements);
             Assert.Contains(statements, s => s.StartsWith("ALTER TABLE Core_Note ALTER COLUMN Text ") && s.EndsWith(" NOT NULL"));
+            // The default that table creation bound to Prefix is found by its column; each re-added default has a name of its own.
+            Assert.Contains(statements, s => s.Contains("OBJECT_ID('Core_Sequence') AND COL_NAME(parent_object_id, parent_column_id) = 'Prefix'") && s.Contains("DROP CONSTRAINT"));
+            var defaults = statements.Where(s => s.Contains(" ADD CONSTRAINT ")).Select(s => s.Split(' ')[5]).ToList();
+            Assert.Equal(3, defaults.Distinct().Count());
         }
     }
 }

@@ -171,12 +171,12 @@ namespace Oblatec.Core.DataAccess.Model
                             if (str.EndsWith("VARCHAR"))
                             {
                                 // VARCHAR to CHAR pads existing values, so it is refused once the
-                                // table has rows. This path calls the adapter without a null
-                                // check.
+                                // table has rows. Without an adapter the table is assumed
+                                // non-empty, as for new NOT NULL columns.
                                 if (sqlType == "CHAR" || sqlType == "NCHAR")
                                 {
                                     int num2 = 0;
-                                    int num3 = (int)this._adapter.ExecuteScalar(string.Concat("SELECT COUNT(*) FROM ", expectedColumn.Table.FullName), new object[0]);
+                                    int num3 = this._adapter == null ? 1 : (int)this._adapter.ExecuteScalar(string.Concat("SELECT COUNT(*) FROM ", expectedColumn.Table.FullName), new object[0]);
                                     if (num2 < num3)
                                     {
                                         this.Errors.Add(string.Concat(new string[] { "Cannot change from VARCHAR to CHAR, because table is not empty: column: ", expectedColumn.Name, " in table: ", expectedColumn.Table.FullName }));

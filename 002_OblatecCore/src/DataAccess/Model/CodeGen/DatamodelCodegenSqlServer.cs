@@ -209,13 +209,15 @@ namespace Oblatec.Core.DataAccess.Model.CodeGen
 
                 //there is a schema default, which we need to remove before we can alter the column.
 
-                string defaultConstraintName = "DF_" + newColumn.Table.Group + "_" + newColumn.Table.Name;
+                string defaultConstraintName = "DF_" + newColumn.Table.Group + "_" + newColumn.Table.Name + "_" + newColumn.Name;
 
                 // ALTER COLUMN fails while a default constraint is bound to the column, so the
-                // constraint is dropped first and re-added after.
-                sb.AppendLine("IF EXISTS(SELECT * FROM sys.objects WHERE type = 'D' AND name = '" + defaultConstraintName + "')");
+                // constraint is dropped first and re-added after. It is found by its column,
+                // since table creation leaves its name to the server.
+                sb.AppendLine("DECLARE @df sysname = (SELECT name FROM sys.default_constraints WHERE parent_object_id = OBJECT_ID('" + newColumn.Table.FullName + "') AND COL_NAME(parent_object_id, parent_column_id) = '" + newColumn.Name + "')");
+                sb.AppendLine("IF @df IS NOT NULL");
                 sb.AppendLine("BEGIN");
-                sb.AppendLine("ALTER TABLE " + newColumn.Table.FullName + " DROP CONSTRAINT " + defaultConstraintName);
+                sb.AppendLine("EXEC('ALTER TABLE " + newColumn.Table.FullName + " DROP CONSTRAINT [' + @df + ']')");
                 sb.AppendLine("END");
                 sb.AppendLine("SQL_STATEMENT_SEPARATOR");
 
@@ -242,8 +244,8 @@ namespace Oblatec.Core.DataAccess.Model.CodeGen
                 {
                     //re-add the default
                     sb.AppendLine("SQL_STATEMENT_SEPARATOR");
-                    // The default is re-added under the same name, so the next alter of this table
-                    // finds and drops it again.
+                    // The default is re-added under a name of its own column, so defaults of two
+                    // columns of one table do not collide.
                     sb.AppendLine("ALTER TABLE " + newColumn.Table.FullName + " ADD CONSTRAINT " + defaultConstraintName + " DEFAULT " + newColumn.DefaultValue + " FOR " + newColumn.Name);
                 }
 
