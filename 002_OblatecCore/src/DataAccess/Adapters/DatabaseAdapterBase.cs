@@ -522,7 +522,8 @@ namespace Oblatec.Core.DataAccess.Adapters {
 			// Explicitly disposing all commands is necessary.
 			foreach (var cmd in currentTransaction == null ? _commands : _commands.Where(c => c.Transaction == currentTransaction)) cmd.Dispose();
 
-			_commands.Clear();
+			// Commands outside the transaction stay listed, so Dispose still disposes them.
+			_commands.RemoveAll(c => currentTransaction == null || c.Transaction == currentTransaction);
 		}
 	}
 
