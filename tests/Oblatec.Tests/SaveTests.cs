@@ -4,7 +4,15 @@ using System.Net.Http;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
+using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
+using Oblatec.Core.DataAccess.Managers;
+using Oblatec.Core.DataAccess.Model;
+using Oblatec.Core.DataAccess.Queries;
+using Oblatec.Core.Infrastructure;
+using Oblatec.Core.Settings;
+using Oblatec.Modules.DataUpload;
+using Oblatec.Modules.DataUpload.Save;
 using OtpNet;
 using Xunit;
 
@@ -59,6 +67,12 @@ namespace Oblatec.Tests
             var download = await admin.GetAsync($"/api/file/{fileID}");
             Assert.Equal(content, await download.Content.ReadAsByteArrayAsync());
             Assert.Equal("text/plain", download.Content.Headers.ContentType.MediaType);
+            // Eleven inline images each link to their own file; list fields sent as null are skipped.
+            var images = Enumerable.Range(0, 11).Select(i => png.Append((byte)i).ToArray()).ToList();
+            var many = await Save(admin, new { eClass = "Note", subjectClass = "Sample", subjectID = sampleID, text = string.Concat(images.Select(b => $"<img src=\"data:image/png;base64,{Convert.ToBase64String(b)}\">")) },
+                new { eClass = "Sample", name = "No lists", notes = (string)null, xrefs = (string)null, files = (string)null, auditevents = (string)null });
+            var links = Regex.Matches((string)many[0]["text"], "/api/file/(F\\d{6})").Select(m => admin.GetByteArrayAsync(m.Value));
+            Assert.Equal(images, await Task.WhenAll(links));
             // '?' values and a lookup alias find the project by name, also twice in one batch.
             var projectID = (string)Saved(answer, "prj")["id"];
             var lookedUp = await Save(admin, new { eClass = "Sample", idAlias = "q1", projectID = "?Batch project" }, new { eClass = "Sample", idAlias = "q2", projectID = "?Batch project" });
@@ -95,6 +109,11 @@ namespace Oblatec.Tests
             var synced = await Server.Ok(admin.GetAsync($"/api/query/entity/Sample/{id}"));
             Assert.Equal("Synced", (string)synced["name"]);
             Assert.Equal(2, (int)synced["version"]);
+
+            // A DisplayID is cleared with null.
+            var shown = (string)(await Save(admin, new { eClass = "Sample", name = "Shown", displayID = "SHOWN-1" }))[0]["id"];
+            await Save(admin, new { eClass = "Sample", id = shown, version = 0, displayID = (string)null });
+            Assert.Null((string)(await Server.Ok(admin.GetAsync($"/api/query/entity/Sample/{shown}")))["displayID"]);
         }
 
         [Fact]
@@ -170,6 +189,12 @@ namespace Oblatec.Tests
             Assert.Equal(prefix + "001", (string)Saved(answer, "e1")["name"]);
             Assert.Equal("Named", (string)Saved(answer, "e3")["name"]);
             Assert.Equal(prefix + "002", (string)(await Save(admin, new { eClass = "Experiment" }))[0]["name"]);
+            // Every automatic name skips a number already taken, not only the first.
+            await Save(admin, new { eClass = "Experiment", name = prefix + "005" });
+            var two = await Save(admin, new { eClass = "Experiment", idAlias = "x1" }, new { eClass = "Experiment", idAlias = "x2" });
+            Assert.Equal(new[] { prefix + "004", prefix + "006" }, new[] { Saved(two, "x1"), Saved(two, "x2") }.Select(e => (string)e["name"]));
+            // A date given as a spreadsheet day number.
+            Assert.Equal(new DateTime(2023, 3, 15), (DateTime)(await Save(admin, new { eClass = "Step", dateStarted = 45000 }))[0]["dateStarted"]);
 
             // The StepInput view shows the input entities in their sort order.
             var inputs = await Rows(admin, "StepInput", $"stepID eq '{Saved(answer, "step")["id"]}'");
@@ -198,6 +223,9 @@ namespace Oblatec.Tests
             Assert.Equal(baseID + "-2-1", (string)later.Single(e => (string)e["eClass"] == "ResultValue")["id"]);
             var values = await Rows(admin, "ResultValue", $"resultSetID eq '{rsID}'");
             Assert.Equal(new[] { "1.5", "7", "high" }, values.Select(v => (string)v["valueText"]).OrderBy(v => v));
+            // An update that empties valueText fills it from the new number.
+            await Save(admin, new { eClass = "ResultValue", id = baseID + "-1-2", version = 0, valueText = "", valueDecimal = 3 });
+            Assert.Equal("3", (string)(await Rows(admin, "ResultValue", $"id eq '{baseID}-1-2'")).Single()["valueText"]);
         }
 
         [Fact]
@@ -226,6 +254,24 @@ namespace Oblatec.Tests
             await Server.Ok(admin.PostAsync($"/api/projects/{projectID}/access", Server.Body(new { accessType = "Write", userID = "UPRJ" })));
             Assert.Equal(projectID, (string)(await Save(user, new { eClass = "Sample", name = "Member", projectID }))[0]["projectID"]);
         }
+
+        [Fact]
+        public async Task OneSaveServiceSavesTwiceAndItsValidatorChecksEachEntity()
+        {
+            await _server.SignIn();
+            var settings = _server.Services.GetRequiredService<OblatecSettings>();
+            var model = _server.Services.GetRequiredService<Datamodel>();
+            var admin = new DataLayerTests.Admin();
+            // A second Save on the same service, after one that stored a file.
+            var save = new ServiceSaveEntities(new DataAccessManager(settings, model, admin), model, admin, new SettingsRepository(settings));
+            save.Save(new object[] { new { eClass = "File", name = "first.txt", content = "Zmlyc3Q=" } });
+            Assert.Equal("second", save.Save(new object[] { new { eClass = "Sample", name = "second" } })[0].Value<string>("name"));
+
+            var validator = new EntityValidator();
+            var sample = model.FindTable("Sample");
+            validator.ValidateFields(new DynamicEntity(sample) { ["Name"] = "a" });
+            Assert.Throws<UserMessageException>(() => validator.ValidateFields(new DynamicEntity(sample) { ["Name"] = "b", ["Colour"] = "red" }));
+        }
     }
 
     public class RegulatedServer : Server
@@ -252,6 +298,7 @@ namespace Oblatec.Tests
             var update = Server.Body(new { entities = new[] { new { eClass = "Template", id, version = 0, name = "Assay v2" } } });
             var refused = await Server.Fails(admin.PostAsync("/api/entity", update), 403);
             Assert.Contains("/api/sync", (string)refused["details"]);
+            Assert.Equal("NotAuthorized", (string)refused["code"]);
             await Server.Ok(admin.PostAsync("/api/sync", update));
             Assert.Equal("Assay v2", (string)(await Server.Ok(admin.GetAsync($"/api/query/entity/Template/{id}")))["name"]);
         }

@@ -146,6 +146,8 @@ namespace Oblatec.Modules.DataUpload
                     // The EF context is disposed whether or not the save succeeded, because it
                     // lives only for this call.
                     _db?.Dispose();
+                    _db = null;
+                    _fileManager = null;
                 }
             }
             return _entities;
@@ -753,7 +755,7 @@ namespace Oblatec.Modules.DataUpload
             if (_settings.Regulated && table.Name == "Template")
             {
                 throw new UserMessageException(
-                    ErrorCode.authentication_failed,
+                    ErrorCode.authorization_failed,
                     "Templates cannot be edited through the API on regulated instances.", 
                     "Use the /api/sync API for performing updates of templates.");
             }

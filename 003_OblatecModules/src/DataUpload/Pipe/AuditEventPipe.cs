@@ -19,7 +19,7 @@ namespace Oblatec.Modules.DataUpload.Pipe {
                 // Instead we just added to the Audit Table.  It won't be directly recorded, but indirectly when the Subject
                 // is updated or inserted.
                 var auditTable = _saveService.Model.FindTable("AuditEvent");
-                foreach (JObject ae in value as JArray) {
+                foreach (JObject ae in value as JArray ?? new JArray()) {
                     var accessType = ae.GetValue("accessType", System.StringComparison.InvariantCultureIgnoreCase);
                     var created = ae.GetValue("createdUtc", System.StringComparison.InvariantCultureIgnoreCase);
                     // Don't process the access status to Audit Event records.

@@ -41,7 +41,8 @@ namespace Oblatec.Modules.DataUpload.Pipe {
         /// </summary>
         public override void PostReplaceIDAliases(List<DynamicEntity> entitiesToInsert, List<DynamicEntity> entitiesToUpdate, Dictionary<string, string> aliases) {
             // For each ID alias that's an image, find its subject, and replace the ID with the Core_File record ID
-            foreach (var alias in aliases.Where(a => a.Key.StartsWith(IdAlias))) {
+            // Longer aliases go first, so #imgFile1 is not replaced inside #imgFile10.
+            foreach (var alias in aliases.Where(a => a.Key.StartsWith(IdAlias)).OrderByDescending(a => a.Key.Length)) {
                 // Every #imgFile alias is expected to have a matching insert; if none exists,
                 // image is null and the next line throws.
                 var image = entitiesToInsert.FirstOrDefault(e => e.ID == alias.Key);
@@ -51,7 +52,8 @@ namespace Oblatec.Modules.DataUpload.Pipe {
                     subject = entitiesToUpdate.FirstOrDefault(e => e.ID == subjectID);
                 }
                 if (subject != null) {
-                    foreach (var c in subject.Table.Columns.Where(c => c.Type == "HTML")) {
+                    // HTML columns that are null or not part of the save are left alone.
+                    foreach (var c in subject.Table.Columns.Where(c => c.Type == "HTML" && subject.Value<string>(c.Name) != null)) {
                         // Swaps the temporary alias in the subject's HTML for the real File ID, so
                         // a link to /api/file/#imgFile0 points at the new record.
                         subject[c.Name] = subject.Value<string>(c.Name).Replace(alias.Key, alias.Value);
@@ -92,7 +94,7 @@ namespace Oblatec.Modules.DataUpload.Pipe {
                 return true;
             }
             if (fieldName == "files") {
-                foreach (JObject e in value as JArray) {
+                foreach (JObject e in value as JArray ?? new JArray()) {
                     var accessStatus = e.GetValue("accessType", System.StringComparison.OrdinalIgnoreCase);
                     var content = e.GetValue("content", System.StringComparison.OrdinalIgnoreCase);
                     // Only files that carry content and have no accessType are inserted; entries

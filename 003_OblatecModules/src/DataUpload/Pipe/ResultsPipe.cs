@@ -21,7 +21,7 @@ namespace Oblatec.Modules.DataUpload.Pipe
         public override void PostGenerate(DynamicEntity entity)
         {
             //copy value into valueText
-            if (entity.Table.Name != "ResultValue" || entity.HasField("ValueText") || !string.IsNullOrEmpty(entity.Value<string>("ValueText")))
+            if (entity.Table.Name != "ResultValue" || !string.IsNullOrEmpty(entity.Value<string>("ValueText")))
                 return;
             if (entity.HasField("ValueDecimal"))
                 entity["ValueText"] = entity.Value("ValueDecimal").ToString();

@@ -85,11 +85,11 @@ namespace Oblatec.Modules.DataUpload.Pipe
                 // Numbering starts after the number of existing names and skips forward past any
                 // that are taken, e.g. 2 existing names with "…003" taken gives 004.
                 this.nextExperimentSeqNo = this.existingExperiments.Count + 1;
+            }
 
-                while (this.existingExperiments.Any(e => e.Value<string>("Name") == prefix + this.nextExperimentSeqNo.ToString("000")))
-                {
-                    this.nextExperimentSeqNo++;
-                }
+            while (this.existingExperiments.Any(e => e.Value<string>("Name") == prefix + this.nextExperimentSeqNo.ToString("000")))
+            {
+                this.nextExperimentSeqNo++;
             }
 
             entity["Name"] = prefix + this.nextExperimentSeqNo.ToString("000");

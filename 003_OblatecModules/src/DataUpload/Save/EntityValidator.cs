@@ -13,7 +13,6 @@ namespace Oblatec.Modules.DataUpload.Save
     public class EntityValidator
     {
         private readonly Dictionary<string, List<Column>> _cachedTableNullColumns = new Dictionary<string, List<Column>>();
-        private readonly Dictionary<string, List<string>> _cachedTableNotRecognizedColumns = new Dictionary<string, List<string>>();
 
         /// <summary>
         /// Order matters to callers only in which error is reported first: unknown fields, then
@@ -32,9 +31,8 @@ namespace Oblatec.Modules.DataUpload.Save
             if (entity.HasField("DisplayID"))
             {
                 var displayID = entity.Value<string>("DisplayID");
-                // A null DisplayID field would throw here rather than be reported as a validation
-                // error.
-                foreach (char ch in displayID)
+                // A null DisplayID is allowed: the column is nullable, and null clears it on update.
+                foreach (char ch in displayID ?? string.Empty)
                 {
                     int code = ch;
                     // Allowed range is 33 to 126 inclusive, so space (32), control characters and
@@ -52,16 +50,9 @@ namespace Oblatec.Modules.DataUpload.Save
 
         private void ValidateNotRecognizedFields(DynamicEntity entity)
         {
-            List<string> cols;
-            // The key list is cached from the first entity seen for a table, so later entities of
-            // that table are only checked for those same keys; extra keys on them are not
-            // examined.
-            if (!_cachedTableNotRecognizedColumns.TryGetValue(entity.Table.FullName, out cols))
-            {
-                // eClass is excluded because it names the entity type rather than a column.
-                cols = entity.Keys.Where(k => k != "eClass").ToList();
-                _cachedTableNotRecognizedColumns.Add(entity.Table.FullName, cols);
-            }
+            // Each entity's own keys are checked, since entities of one table may carry different
+            // fields. eClass is excluded because it names the entity type rather than a column.
+            var cols = entity.Keys.Where(k => k != "eClass").ToList();
 
             var unrecognizedFields = new List<string>();
 

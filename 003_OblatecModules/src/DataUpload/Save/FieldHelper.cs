@@ -39,10 +39,10 @@ namespace Oblatec.Modules.DataUpload.Save
                 else if (c.ClrType == "string")
                 {
                     // Drops the first and last character, e.g. 'abc' becomes abc; other CLR types
-                    // get null, which SetDefault still adds.
+                    // get null.
                     defaultValue = c.DefaultValue.Substring(1, c.DefaultValue.Length - 2);
                 }
-                SetDefault(entity, c.Name, defaultValue);
+                entity[c.Name] = defaultValue;
             }
         }
         public static object GetFieldValue(Column column, JToken value)
@@ -146,7 +146,7 @@ namespace Oblatec.Modules.DataUpload.Save
 
         private static DateTime? ExtractDateFromJToken(JToken token)
         {
-            var val = token.Value<DateTime?>();
+            var val = token.Type == JTokenType.Date ? token.Value<DateTime?>() : null;
             if (val != null)
             {
                 return val;

@@ -73,8 +73,8 @@ namespace Oblatec.Modules.DataUpload.Save
         {
             var noteTable = _saveService.Model.FindTable("Note");
 
-            // A missing or non-array value gives a null here and the loop throws.
-            foreach (var e in value as JArray)
+            // A missing or non-array value gives no notes.
+            foreach (var e in value as JArray ?? new JArray())
             {
                 var note = (JObject) e;
                 // Notes carrying accessType are skipped and never inserted.
@@ -90,7 +90,7 @@ namespace Oblatec.Modules.DataUpload.Save
 
         private bool ProcessXRefs(DynamicEntity entity, JToken value)
         {
-            foreach (JObject obj in value as JArray)
+            foreach (JObject obj in value as JArray ?? new JArray())
             {
                 var dbe = new DynamicEntity(_saveService.Model.FindTable("XRef"));
 
