@@ -59,34 +59,34 @@ namespace Oblatec.Core.DataAccess.Model
 
         private void Compare()
         {
-            foreach (Datamodel.Table item in this._expected.Tables)
+            foreach (Datamodel.Table expectedTable in this._expected.Tables)
             {
-                Datamodel.Table expectedTable;
+                Datamodel.Table actualTable;
                 try
                 {
                     // FindTable may either return null or throw UserMessageException; both
                     // outcomes are treated as a missing table.
-                    expectedTable = this._actual.FindTable(item.Name);
-                    if (expectedTable == null)
+                    actualTable = this._actual.FindTable(expectedTable.Name);
+                    if (actualTable == null)
                     {
-                        this.MissingTables.Add(item);
+                        this.MissingTables.Add(expectedTable);
                         continue;
                     }
 
-                    if (item.IDIsGeneratedSequence != expectedTable.IDIsGeneratedSequence)
+                    if (expectedTable.IDIsGeneratedSequence != actualTable.IDIsGeneratedSequence)
                     {
-                        this.MissingSequences.Add(item);
+                        this.MissingSequences.Add(expectedTable);
                     }
                 }
                 catch (UserMessageException)
                 {
-                    this.MissingTables.Add(item);
+                    this.MissingTables.Add(expectedTable);
                     continue;
                 }
 
                 // Reached only when the table exists in both models; missing tables skip the
                 // column comparison entirely.
-                this.CompareColumns(item, expectedTable);
+                this.CompareColumns(expectedTable, actualTable);
             }
         }
 
@@ -106,10 +106,9 @@ namespace Oblatec.Core.DataAccess.Model
                         // always reported.
                         if (this._adapter != null)
                         {
-                            int num = 0;
-                            int num1 = (int)this._adapter.ExecuteScalar(string.Concat("SELECT COUNT(*) FROM ", expectedColumn.Table.FullName), new object[0]);
+                            int rowCount = (int)this._adapter.ExecuteScalar(string.Concat("SELECT COUNT(*) FROM ", expectedColumn.Table.FullName));
                             // True only when the table has zero rows, e.g. count 0 gives 0 >= 0.
-                            tableIsEmpty = num >= num1;
+                            tableIsEmpty = 0 >= rowCount;
                         }
                         if (!tableIsEmpty)
                         {
@@ -121,40 +120,40 @@ namespace Oblatec.Core.DataAccess.Model
                 }
                 else
                 {
-                    string sqlType = null;
-                    string str = null;
-                    string str1 = expectedColumn.Size;
-                    string size = actualColumn.Size;
+                    string expectedType = null;
+                    string actualType = null;
+                    string expectedSize = expectedColumn.Size;
+                    string actualSize = actualColumn.Size;
                     string databaseType = this._databaseType;
                     if (databaseType == "SQLSERVER")
                     {
-                        sqlType = expectedColumn.SqlServerType;
-                        str = actualColumn.SqlServerType;
-                        if (sqlType == "DECIMAL")
+                        expectedType = expectedColumn.SqlServerType;
+                        actualType = actualColumn.SqlServerType;
+                        if (expectedType == "DECIMAL")
                         {
                             // Decimal sizes are ignored, so precision changes neither raise the
                             // shrink error nor count as a difference.
-                            str1 = null;
+                            expectedSize = null;
                         }
                         // Flags a shrink: MAX to a numbered size, or e.g. existing 200 to expected
                         // 100. Numbered sizes are parsed with int.Parse, so any other non-numeric
                         // size throws.
-                        if (!string.IsNullOrEmpty(size) && !string.IsNullOrEmpty(str1) && (size == "MAX" && str1 != "MAX" || str1 != "MAX" && int.Parse(size) > int.Parse(str1)))
+                        if (!string.IsNullOrEmpty(actualSize) && !string.IsNullOrEmpty(expectedSize) && (actualSize == "MAX" && expectedSize != "MAX" || expectedSize != "MAX" && int.Parse(actualSize) > int.Parse(expectedSize)))
                         {
                             this.Errors.Add(string.Concat("Cannot make size smaller of existing column: ", expectedColumn.Name, " in table: ", expectedColumn.Table.FullName));
                         }
                     }
                     else if (databaseType == "SQLITE")
                     {
-                        sqlType = expectedColumn.SqliteType;
-                        str = actualColumn.SqliteType;
+                        expectedType = expectedColumn.SqliteType;
+                        actualType = actualColumn.SqliteType;
                         // SQLite sizes are never compared.
-                        str1 = null;
+                        expectedSize = null;
                     }
 
                     // A size difference counts only when the expected size is known; a null
                     // expected size means "keep whatever exists".
-                    if (size != str1 && str1 != null || actualColumn.AllowNull != expectedColumn.AllowNull || actualColumn.IsPrimaryKey != expectedColumn.IsPrimaryKey || str != sqlType)
+                    if (actualSize != expectedSize && expectedSize != null || actualColumn.AllowNull != expectedColumn.AllowNull || actualColumn.IsPrimaryKey != expectedColumn.IsPrimaryKey || actualType != expectedType)
                     {
                         this.DifferentColumns.Add(new Tuple<Datamodel.Column, Datamodel.Column>(actualColumn, expectedColumn));
                     }
@@ -162,22 +161,21 @@ namespace Oblatec.Core.DataAccess.Model
                     {
                         this.Errors.Add(string.Concat(new string[] { "Columns changed to NOT NULL must set a Default or UpgradeDefault value in the datamodel for column: ", expectedColumn.Name, " in table: ", expectedColumn.Table.FullName }));
                     }
-                    if (str != sqlType)
+                    if (actualType != expectedType)
                     {
                         // Only switches between CHAR-family types are tolerated; any other type
                         // change is an error.
-                        if (str.EndsWith("CHAR") && sqlType.EndsWith("CHAR"))
+                        if (actualType.EndsWith("CHAR") && expectedType.EndsWith("CHAR"))
                         {
-                            if (str.EndsWith("VARCHAR"))
+                            if (actualType.EndsWith("VARCHAR"))
                             {
                                 // VARCHAR to CHAR pads existing values, so it is refused once the
                                 // table has rows. Without an adapter the table is assumed
                                 // non-empty, as for new NOT NULL columns.
-                                if (sqlType == "CHAR" || sqlType == "NCHAR")
+                                if (expectedType == "CHAR" || expectedType == "NCHAR")
                                 {
-                                    int num2 = 0;
-                                    int num3 = this._adapter == null ? 1 : (int)this._adapter.ExecuteScalar(string.Concat("SELECT COUNT(*) FROM ", expectedColumn.Table.FullName), new object[0]);
-                                    if (num2 < num3)
+                                    int rowCount = this._adapter == null ? 1 : (int)this._adapter.ExecuteScalar(string.Concat("SELECT COUNT(*) FROM ", expectedColumn.Table.FullName));
+                                    if (0 < rowCount)
                                     {
                                         this.Errors.Add(string.Concat(new string[] { "Cannot change from VARCHAR to CHAR, because table is not empty: column: ", expectedColumn.Name, " in table: ", expectedColumn.Table.FullName }));
                                     }

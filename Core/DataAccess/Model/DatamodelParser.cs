@@ -27,8 +27,7 @@ namespace Oblatec.Core.DataAccess.Model
         /// </summary>
         public static Datamodel Parse(string modelDescription, Datamodel lookupModel = null, string appPrefix = null)
         {
-            DatamodelParser datamodelParser = new DatamodelParser(modelDescription, lookupModel, appPrefix);
-            return datamodelParser.Parse();
+            return new DatamodelParser(modelDescription, lookupModel, appPrefix).Parse();
         }
 
         private Datamodel _model;
@@ -51,12 +50,12 @@ namespace Oblatec.Core.DataAccess.Model
 
         private Datamodel Parse()
         {
-            DatamodelTokenizer datamodelTokenizer = new DatamodelTokenizer(this._modelDescription);
+            DatamodelTokenizer tokenizer = new DatamodelTokenizer(this._modelDescription);
             string group = null;
             Datamodel.Table currentTable = null;
             Datamodel.View currentView = null;
-            DatamodelParser.CurrentContext unknown = DatamodelParser.CurrentContext.None;
-            foreach (List<DatamodelTokenizer.Token> tokenLine in datamodelTokenizer.TokenLines)
+            DatamodelParser.CurrentContext context = DatamodelParser.CurrentContext.None;
+            foreach (List<DatamodelTokenizer.Token> tokenLine in tokenizer.TokenLines)
             {
                 // The tokenizer can emit empty lines, for example when a line held only a comment,
                 // so they are skipped.
@@ -66,26 +65,26 @@ namespace Oblatec.Core.DataAccess.Model
                 }
                 if (tokenLine[0].Text == "GROUP:")
                 {
-                    unknown = DatamodelParser.CurrentContext.Group;
+                    context = DatamodelParser.CurrentContext.Group;
                     currentTable = null;
                     // A GROUP: line without a name token throws here.
                     group = tokenLine[1].Text;
                 }
                 else if (tokenLine[0].Text == "TABLE:")
                 {
-                    unknown = DatamodelParser.CurrentContext.Table;
+                    context = DatamodelParser.CurrentContext.Table;
                     currentTable = this.InitializeTable(tokenLine, group);
                     this._model.Tables.Add(currentTable);
                 }
                 else if (tokenLine[0].Text == "VIEW:")
                 {
-                    unknown = DatamodelParser.CurrentContext.View;
+                    context = DatamodelParser.CurrentContext.View;
                     currentView = this.InitializeView(tokenLine, group);
                     this._model.Views.Add(currentView);
                 }
-                else if (unknown != DatamodelParser.CurrentContext.Table)
+                else if (context != DatamodelParser.CurrentContext.Table)
                 {
-                    if (unknown != DatamodelParser.CurrentContext.View)
+                    if (context != DatamodelParser.CurrentContext.View)
                     {
                         continue;
                     }
@@ -124,20 +123,20 @@ namespace Oblatec.Core.DataAccess.Model
             {
                 tables.AddRange(this._lookupModel.Tables);
             }
-            List<Datamodel.Table> tables1 = new List<Datamodel.Table>();
+            List<Datamodel.Table> projectTables = new List<Datamodel.Table>();
             foreach (Datamodel.Table table in this._model.Tables)
             {
                 // Foreign keys that match no local or lookup table get the app prefix, e.g.
                 // "Sample" with prefix "Lab" becomes "Lab_Sample". Validation already accepted the
                 // prefixed name.
-                foreach (Datamodel.Column columns in 
+                foreach (Datamodel.Column foreignKeyColumn in 
                     from c in table.Columns
                     where c.ForeignKeyTo != null && !(from x in tables select x.Name).Any<string>((string t) => {
                         return t.Equals(c.ForeignKeyTo, StringComparison.OrdinalIgnoreCase);
                     })
                     select c)
                 {
-                    columns.ForeignKeyTo = string.Concat(this._appPrefix, "_", columns.ForeignKeyTo);
+                    foreignKeyColumn.ForeignKeyTo = string.Concat(this._appPrefix, "_", foreignKeyColumn.ForeignKeyTo);
                 }
                 // An explicit FormOrder is completed with any columns it omits, in column order;
                 // an empty FormOrder is left empty.
@@ -169,7 +168,7 @@ namespace Oblatec.Core.DataAccess.Model
                 // to this table; Single puts a nullable ProjectID on the table itself.
                 if (string.Equals(projectAssocation, "Multi", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    Datamodel.Table table1 = new Datamodel.Table(string.Concat(table.Name, "_Project"))
+                    Datamodel.Table projectTable = new Datamodel.Table(string.Concat(table.Name, "_Project"))
                     {
                         Group = table.Group,
                         TableCategory = "Associated",
@@ -180,29 +179,28 @@ namespace Oblatec.Core.DataAccess.Model
                         ClassInheritsFrom = "AssociatedRecord",
                         IsRaw = false
                     };
-                    table1.CreateSharedColumns();
-                    table1.Columns.Add(new Datamodel.Column(table1, "ProjectID", "VARCHAR(30)", false, false, false, "Project", false));
-                    Datamodel.Column column1 = new Datamodel.Column(table1, "EntityID", "VARCHAR(30)", false, false, false, table.Name, false)
+                    projectTable.CreateSharedColumns();
+                    projectTable.Columns.Add(new Datamodel.Column(projectTable, "ProjectID", "VARCHAR(30)", false, false, false, "Project", false));
+                    Datamodel.Column entityIDColumn = new Datamodel.Column(projectTable, "EntityID", "VARCHAR(30)", false, false, false, table.Name, false)
                     {
                         IsMasterID = true
                     };
-                    table1.Columns.Add(column1);
+                    projectTable.Columns.Add(entityIDColumn);
                     // Collected apart from the main list because tables are added to the model
                     // only after the loop has finished enumerating it.
-                    tables1.Add(table1);
+                    projectTables.Add(projectTable);
                 }
                 else if (string.Equals(projectAssocation, "Single", StringComparison.InvariantCultureIgnoreCase))
                 {
                     table.Columns.Add(new Datamodel.Column(table, "ProjectID", "VARCHAR(30)", true, false, false, "Project", false));
                 }
             }
-            this._model.Tables.AddRange(tables1);
+            this._model.Tables.AddRange(projectTables);
         }
 
         private void AddTableOptions(Datamodel.Table table, List<DatamodelTokenizer.Token> line)
         {
-            string str = line[0].Text;
-            switch (str)
+            switch (line[0].Text)
             {
                 case "Read:":
                 {
@@ -236,12 +234,11 @@ namespace Oblatec.Core.DataAccess.Model
                 }
                 case "ID:":
                 {
-                    string item = line[1].Text;
-                    table.IDPrefix = item;
-                    int num = 0;
-                    if (line.Count > 2 && int.TryParse(line[2].Text, out num))
+                    table.IDPrefix = line[1].Text;
+                    int minDigits = 0;
+                    if (line.Count > 2 && int.TryParse(line[2].Text, out minDigits))
                     {
-                        table.IDMinDigits = num;
+                        table.IDMinDigits = minDigits;
                     }
                     // Falls out of the switch to the end of the method, which has the same effect
                     // as return.
@@ -291,10 +288,10 @@ namespace Oblatec.Core.DataAccess.Model
             {
                 table.AppPrefix = this._appPrefix;
             }
-            string str = line.Value("Project");
-            if (str != null)
+            string projectAssociation = line.Value("Project");
+            if (projectAssociation != null)
             {
-                table.ProjectAssocation = str;
+                table.ProjectAssocation = projectAssociation;
             }
             string tableCategory = table.TableCategory;
             if (tableCategory == "PrimaryEntity" || tableCategory == "BasicEntity" || tableCategory == "ResultEntity")
@@ -335,8 +332,7 @@ namespace Oblatec.Core.DataAccess.Model
 
         private void AddViewOptions(Datamodel.View view, List<DatamodelTokenizer.Token> line)
         {
-            string str = line[0].Text;
-            if (str != "Read:")
+            if (line[0].Text != "Read:")
             {
                 throw new Exception(string.Concat("Unrecognized in datamodel: ", line[0]));
             }
@@ -354,19 +350,19 @@ namespace Oblatec.Core.DataAccess.Model
             {
                 throw new Exception("NOT NULL must be replaced by NOTNULL");
             }
-            string text = line[0].Text;
+            string columnName = line[0].Text;
             // Name matching ignores case; an existing column is updated in place instead of being
             // duplicated.
-            Datamodel.Column column = currentTable.Columns.SingleOrDefault((Datamodel.Column x) => x.NameLC == text.ToLowerInvariant());
+            Datamodel.Column column = currentTable.Columns.SingleOrDefault((Datamodel.Column x) => x.NameLC == columnName.ToLowerInvariant());
             if (column == null)
             {
-                string str = null;
-                string fKTo = line.Value("FK");
-                if (!string.IsNullOrEmpty(fKTo) || line.Has("MasterID"))
+                string columnType = null;
+                string foreignKeyTo = line.Value("FK");
+                if (!string.IsNullOrEmpty(foreignKeyTo) || line.Has("MasterID"))
                 {
                     // Foreign keys and master IDs always use the ID type, so any type token
                     // written on that line is ignored.
-                    str = "VARCHAR(30)";
+                    columnType = "VARCHAR(30)";
                 }
                 else
                 {
@@ -374,10 +370,10 @@ namespace Oblatec.Core.DataAccess.Model
                     {
                         throw new UserMessageException(ErrorCode.INPUT_MISSING, string.Concat("Missing data type: ", string.Join<DatamodelTokenizer.Token>(" ", line)), "");
                     }
-                    str = line[1].Text;
+                    columnType = line[1].Text;
                 }
                 // Columns are nullable unless the NOTNULL token is present.
-                column = new Datamodel.Column(currentTable, text, str, (!line.Any((DatamodelTokenizer.Token t) => t.Text == "NOTNULL") ? true : false), false, line.Has("PK"), fKTo, false);
+                column = new Datamodel.Column(currentTable, columnName, columnType, !line.Any((DatamodelTokenizer.Token t) => t.Text == "NOTNULL"), false, line.Has("PK"), foreignKeyTo, false);
                 currentTable.Columns.Add(column);
             }
             // These attributes are reassigned on every line that names the column, so a later
@@ -396,16 +392,16 @@ namespace Oblatec.Core.DataAccess.Model
 
         private void ValidateModel()
         {
-            List<string> strs = new List<string>();
+            List<string> errors = new List<string>();
             foreach (Datamodel.Table table in this._model.Tables)
             {
-                this.ValidateTable(table, strs);
+                this.ValidateTable(table, errors);
             }
-            if (strs.Any<string>())
+            if (errors.Any<string>())
             {
                 // All validation errors from every table are gathered and thrown together as one
                 // newline-separated message.
-                throw new Exception(string.Join<string>('\n', strs));
+                throw new Exception(string.Join<string>('\n', errors));
             }
         }
 
@@ -435,30 +431,30 @@ namespace Oblatec.Core.DataAccess.Model
                 }
                 errors.Add(string.Concat(new string[] { "Column ", column.Name, " in table ", table.Name, " is foreign key to non-existing table ", column.ForeignKeyTo }));
             }
-            foreach (Datamodel.Column column1 in 
+            foreach (Datamodel.Column ownerColumn in 
                 from x in table.Columns
                 where x.AdditionalOwner
                 select x)
             {
-                if (string.Equals(column1.ForeignKeyTo, "User", StringComparison.InvariantCultureIgnoreCase))
+                if (string.Equals(ownerColumn.ForeignKeyTo, "User", StringComparison.InvariantCultureIgnoreCase))
                 {
                     continue;
                 }
-                errors.Add(string.Concat(new string[] { "FK must be User when Owner is set on column ", column1.Name, " in table ", table.Name }));
+                errors.Add(string.Concat(new string[] { "FK must be User when Owner is set on column ", ownerColumn.Name, " in table ", table.Name }));
             }
             if (!string.IsNullOrEmpty(table.ProjectAssocation) && !table.ProjectAssocation.Equals("Multi", StringComparison.InvariantCultureIgnoreCase) && !table.ProjectAssocation.Equals("Single", StringComparison.InvariantCultureIgnoreCase))
             {
                 errors.Add(string.Concat(new string[] { "Invalid value for Project:", table.ProjectAssocation, ". Must be Project:Multi or Project:Single." }));
             }
-            List<string> strs = new List<string>();
-            foreach (Datamodel.Column column2 in table.Columns)
+            List<string> columnNames = new List<string>();
+            foreach (Datamodel.Column column in table.Columns)
             {
                 // Duplicate detection here is case-sensitive, unlike the lookup in AddColumn.
-                if (strs.Contains(column2.Name))
+                if (columnNames.Contains(column.Name))
                 {
-                    errors.Add(string.Concat(new string[] { "Duplicate column ", column2.Name, " in table ", table.Name }));
+                    errors.Add(string.Concat(new string[] { "Duplicate column ", column.Name, " in table ", table.Name }));
                 }
-                strs.Add(column2.Name);
+                columnNames.Add(column.Name);
             }
             if (table.TableCategory == "PrimaryEntity")
             {

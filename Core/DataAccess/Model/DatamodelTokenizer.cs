@@ -28,12 +28,12 @@ namespace Oblatec.Core.DataAccess.Model
         public DatamodelTokenizer(string text)
         {
             this.TokenLines = new List<List<DatamodelTokenizer.Token>>();
-            IEnumerator<char> enumerator1 = text.GetEnumerator();
+            IEnumerator<char> enumerator = text.GetEnumerator();
             try
             {
-                while (enumerator1.MoveNext())
+                while (enumerator.MoveNext())
                 {
-                    char current = enumerator1.Current;
+                    char current = enumerator.Current;
                     if (this.isInComment && this.bracketDepth == 0 && current != '\n' && current != '\r')
                     {
                         // Comment text is dropped up to the end of the line, brackets included.
@@ -103,8 +103,8 @@ namespace Oblatec.Core.DataAccess.Model
             }
             finally
             {
-                if(enumerator1 != null)
-                    enumerator1.Dispose();
+                if(enumerator != null)
+                    enumerator.Dispose();
             }
             if (this.bracketDepth > 0)
             {
@@ -124,8 +124,7 @@ namespace Oblatec.Core.DataAccess.Model
                 this.currentToken = new DatamodelTokenizer.Token();
                 this.currentLine.Add(this.currentToken);
             }
-            DatamodelTokenizer.Token token = this.currentToken;
-            token.Text += c.ToString();
+            this.currentToken.Text += c.ToString();
             // The "//" token is removed from the line, and the rest of the line is dropped as
             // comment text.
             if (this.currentToken.Text.StartsWith("//"))

@@ -202,10 +202,10 @@ namespace Oblatec.Core.DataAccess.Model.CodeGen
         {
             var sb = new StringBuilder();
 
-            foreach (var columns in differentColumns)
+            foreach (var columnPair in differentColumns)
             {
-                var oldColumn = columns.Item1;
-                var newColumn = columns.Item2;
+                var oldColumn = columnPair.Item1;
+                var newColumn = columnPair.Item2;
 
                 //there is a schema default, which we need to remove before we can alter the column.
 
