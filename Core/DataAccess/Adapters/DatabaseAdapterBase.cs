@@ -30,11 +30,11 @@ namespace Oblatec.Core.DataAccess.Adapters {
 		protected static readonly Regex OBLATEC_VIEW_NAME_PATTERN = new Regex("^([A-Za-z]+)_V_(.*)$");
 
 		protected DatabaseAdapterBase(IDbConnection connection, Datamodel model, ICurrentUserAccessor currentUserAccessor,
-			SqlBuilder sqlBuiler) {
+			SqlBuilder sqlBuilder) {
 			_connection = connection;
 			_model = model;
 			_currentUserAccessor = currentUserAccessor;
-			_sqlBuilder = sqlBuiler;
+			_sqlBuilder = sqlBuilder;
 			_connection.Open();
 		}
 

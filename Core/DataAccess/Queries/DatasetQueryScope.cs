@@ -99,10 +99,10 @@ namespace Oblatec.Core.DataAccess.Queries
 				else if (tokens.Length > 2 && kvp.Value is JObject) 
 				{
 					// dig into
-					string json = String.Join('.', tokens.Skip(2));
+					string jsonPath = String.Join('.', tokens.Skip(2));
 					// Extra tokens become a JSON path into the field, e.g. "s.attrs.a.b" reads
 					// "a.b" from the attrs object; a non-string leaf fails the cast.
-					strValue = (string) ((JObject) kvp.Value).SelectToken(json);
+					strValue = (string) ((JObject) kvp.Value).SelectToken(jsonPath);
 				}
 				
 				// Values that are neither strings nor reached through a JSON path are skipped, so

@@ -41,9 +41,7 @@ namespace Oblatec.Core.DataAccess.SqlBuilders
 
         private void Generate()
         {
-            var parts = GenerateACLAndConditions(_view);
-            var acl = parts.Item1;
-            var conditions = parts.Item2;
+            var (acl, conditions) = GenerateACLAndConditions(_view);
 
             _acl.AddRange(acl);
             _conditions.AddRange(conditions);
@@ -204,9 +202,7 @@ namespace Oblatec.Core.DataAccess.SqlBuilders
                 if (masterRef != null)
                 {
                     var refTable = _model.FindTable(masterRef.ForeignKeyTo);
-                    var parts = GenerateACLAndConditions(refTable);
-                    var acl = parts.Item1;
-                    var conditions = parts.Item2;
+                    var (acl, conditions) = GenerateACLAndConditions(refTable);
                     _acl.AddRange(acl);
                     // The ACL selects come from the master table and keep "ent." semantics inside
                     // EXISTS subqueries only via projectJoin; every "ent." in the conditions
@@ -260,9 +256,7 @@ namespace Oblatec.Core.DataAccess.SqlBuilders
             {
                 // Steps inherit the access rules of their experiment through the "ref" join set
                 // below.
-                var parts = GenerateACLAndConditions(_model.FindTable("Experiment"));
-                var acl = parts.Item1;
-                var conditions = parts.Item2;
+                var (acl, conditions) = GenerateACLAndConditions(_model.FindTable("Experiment"));
                 _acl.AddRange(acl);
                 _conditions.AddRange(conditions.Select(j => j.Replace("ent.", "ref.")).ToList()); // reference-based conditions (join must be added later)
                 _refJoin = "LEFT JOIN WFM_Experiment ref ON ref.ID = ent.ExperimentID";
@@ -282,9 +276,7 @@ namespace Oblatec.Core.DataAccess.SqlBuilders
             else if (table != null && table.TableCategory == "ResultEntity")
             {
                 // ResultEntities informally share conditions with their ResultSets
-                var parts = GenerateACLAndConditions(_model.FindTable("ResultSet"));
-                var acl = parts.Item1;
-                var conditions = parts.Item2;
+                var (acl, conditions) = GenerateACLAndConditions(_model.FindTable("ResultSet"));
                 _acl.AddRange(acl);
                 // Conditions are cleared but ACL selects are kept, so the table's own ACL rows
                 // stay while only ResultSet-based conditions, rewritten to "ref.", can match them.

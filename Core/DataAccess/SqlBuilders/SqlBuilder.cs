@@ -98,13 +98,13 @@ namespace Oblatec.Core.DataAccess.SqlBuilders
             var command = sql.ToString();
 
             // Name/value pairs, matching the named parameter layout used elsewhere.
-            var p = new List<object>();
-            p.Add("@DeletedBy");
-            p.Add(_currentUserAccessor.CurrentUser.ID);
-            p.Add("@DeleteID");
-            p.Add(id);
+            var parameters = new List<object>();
+            parameters.Add("@DeletedBy");
+            parameters.Add(_currentUserAccessor.CurrentUser.ID);
+            parameters.Add("@DeleteID");
+            parameters.Add(id);
 
-            return (command, p);
+            return (command, parameters);
         }
 
         /// <summary>

@@ -83,7 +83,7 @@ namespace Oblatec.Core.DataAccess.SqlBuilders
                         AddWhereContains(filter, sql); break;
 
                     case "doesnotcontain":
-                        AddWhereWhereDoesNotContain(filter, sql); break;
+                        AddWhereDoesNotContain(filter, sql); break;
 
                     case "endswith":
                         AddWhereEndsWith(filter, sql); break;
@@ -225,7 +225,7 @@ namespace Oblatec.Core.DataAccess.SqlBuilders
             AddParameter(filter.Field, "%" + filter.Value + "%", sql);
         }
 
-        private void AddWhereWhereDoesNotContain(QueryDefinition.Filter filter, StringBuilder sql)
+        private void AddWhereDoesNotContain(QueryDefinition.Filter filter, StringBuilder sql)
         {
             sql.Append(GetField(filter.Field) + " NOT LIKE ");
             AddParameter(filter.Field, "%" + filter.Value + "%", sql);
