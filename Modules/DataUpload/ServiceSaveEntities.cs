@@ -476,12 +476,12 @@ namespace Oblatec.Modules.DataUpload
                             "alias and eClass must be set, and alias must start with a '#' in lookup: " + lookup, "");
                     }
                     var entity = new DynamicEntity(Model.FindTable(eClass.Value<string>()));
-                    foreach (var dict in lookup)
+                    foreach (var property in lookup)
                     {
-                        if (!dict.Key.Equals("alias", StringComparison.OrdinalIgnoreCase) &&
-                            !dict.Key.Equals("eClass", StringComparison.OrdinalIgnoreCase))
+                        if (!property.Key.Equals("alias", StringComparison.OrdinalIgnoreCase) &&
+                            !property.Key.Equals("eClass", StringComparison.OrdinalIgnoreCase))
                         {
-                            entity[dict.Key] = dict.Value;
+                            entity[property.Key] = property.Value;
                         }
                     }
                     _lookups.Add(alias.Value<string>(), entity);
@@ -496,10 +496,10 @@ namespace Oblatec.Modules.DataUpload
                     View = lookup.Value.Table
                 };
                 query.Columns.Add(new QueryDefinition.Field("ID"));
-                foreach (var dict in lookup.Value)
+                foreach (var field in lookup.Value)
                 {
                     query.AddFilter(new QueryDefinition.Filter(
-                        new QueryDefinition.Field(dict.Key), "eq", dict.Value.ToString()), "AND");
+                        new QueryDefinition.Field(field.Key), "eq", field.Value.ToString()), "AND");
                 }
                 var queryResult = Adapter.ExecuteQueryDefinition(query);
                 if (queryResult.Total == 0)

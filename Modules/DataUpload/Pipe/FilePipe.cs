@@ -95,11 +95,11 @@ namespace Oblatec.Modules.DataUpload.Pipe {
             }
             if (fieldName == "files") {
                 foreach (JObject e in value as JArray ?? new JArray()) {
-                    var accessStatus = e.GetValue("accessType", System.StringComparison.OrdinalIgnoreCase);
+                    var accessType = e.GetValue("accessType", System.StringComparison.OrdinalIgnoreCase);
                     var content = e.GetValue("content", System.StringComparison.OrdinalIgnoreCase);
                     // Only files that carry content and have no accessType are inserted; entries
                     // without content are left alone.
-                    if (accessStatus == null && content != null) {
+                    if (accessType == null && content != null) {
                         _saveService.AddInsertEntity(_saveService.GenerateInsert(new DynamicEntity(_fileTable) {
                             {"subjectID", entity.ID},
                             {"subjectClass", entity.Value<string>("eClass")},

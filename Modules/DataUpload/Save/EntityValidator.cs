@@ -12,7 +12,7 @@ namespace Oblatec.Modules.DataUpload.Save
     /// </summary>
     public class EntityValidator
     {
-        private readonly Dictionary<string, List<Column>> _cachedTableNullColumns = new Dictionary<string, List<Column>>();
+        private readonly Dictionary<string, List<Column>> _cachedTableNotNullColumns = new Dictionary<string, List<Column>>();
 
         /// <summary>
         /// Order matters to callers only in which error is reported first: unknown fields, then
@@ -52,11 +52,11 @@ namespace Oblatec.Modules.DataUpload.Save
         {
             // Each entity's own keys are checked, since entities of one table may carry different
             // fields. eClass is excluded because it names the entity type rather than a column.
-            var cols = entity.Keys.Where(k => k != "eClass").ToList();
+            var fieldNames = entity.Keys.Where(k => k != "eClass").ToList();
 
             var unrecognizedFields = new List<string>();
 
-            foreach (string fieldName in cols)
+            foreach (string fieldName in fieldNames)
             {
                 // A key with a null value is tolerated even when no column matches.
                 if (!entity.Table.HasColumn(fieldName) && entity.Value(fieldName) != null)
@@ -77,12 +77,12 @@ namespace Oblatec.Modules.DataUpload.Save
         private void ValidateNotNullFields(DynamicEntity entity)
         {
             List<Column> cols;
-            if (!_cachedTableNullColumns.TryGetValue(entity.Table.FullName, out cols))
+            if (!_cachedTableNotNullColumns.TryGetValue(entity.Table.FullName, out cols))
             {
                 // Only non-nullable columns outside the ignore list are checked; the list is
                 // cached per table.
                 cols = entity.Table.Columns.Where(c => !ServiceSaveEntities.IgnoreFields.Contains(c.Name, System.StringComparer.InvariantCultureIgnoreCase)).Where(c => !c.AllowNull).ToList();
-                _cachedTableNullColumns.Add(entity.Table.FullName, cols);
+                _cachedTableNotNullColumns.Add(entity.Table.FullName, cols);
             }
 
             var nullFields = new List<string>();

@@ -10,7 +10,7 @@ namespace Oblatec.Modules.DataUpload.Save
 {
     public class FieldHelper
     {
-        private static readonly Dictionary<string, List<Column>> _cachedTableNullColumns = new Dictionary<string, List<Column>>();
+        private static readonly Dictionary<string, List<Column>> _cachedTableValueTypeColumns = new Dictionary<string, List<Column>>();
         /// <summary>
         /// Never overwrites a present field, and never adds a field the table has no column for.
         /// </summary>
@@ -107,11 +107,11 @@ namespace Oblatec.Modules.DataUpload.Save
         public static void SetNullValueTypes(DynamicEntity entity)
         {
             List<Column> cols;
-            if (!_cachedTableNullColumns.TryGetValue(entity.Table.FullName, out cols))
+            if (!_cachedTableValueTypeColumns.TryGetValue(entity.Table.FullName, out cols))
             {
                 var clrTypes = new List<string> { "bool", "int", "long", "decimal", "double" };
                 cols = entity.Table.Columns.Where(c => !ServiceSaveEntities.IgnoreFields.Contains(c.Name, System.StringComparer.OrdinalIgnoreCase) && clrTypes.Contains(c.ClrType)).ToList();
-                _cachedTableNullColumns.Add(entity.Table.FullName, cols);
+                _cachedTableValueTypeColumns.Add(entity.Table.FullName, cols);
             }
             foreach (var col in cols)
             {

@@ -73,9 +73,9 @@ namespace Oblatec.Modules.DataUpload.Save
             // When no such sequence exists, the value is left as given, including the '!'.
             if (adapter.ExecuteScalar("SELECT COUNT(*) FROM Core_Sequence WHERE ID = @id", "@id", sequenceID) == 1)
             {
-                var createdAliases = adapter.CreateIDs(new List<CreatedIDs>()
+                var createdIDs = adapter.CreateIDs(new List<CreatedIDs>()
                     {new CreatedIDs(){Count = 1, SequenceID = sequenceID}});
-                entity["name"] = createdAliases[0].Get(0);
+                entity["name"] = createdIDs[0].Get(0);
             }
         }
         private void SetAutoBarcode(DynamicEntity entity, IDatabaseAdapter adapter)
@@ -90,9 +90,9 @@ namespace Oblatec.Modules.DataUpload.Save
             var sequenceID = barcode.Substring(1);
             if (adapter.ExecuteScalar("SELECT COUNT(*) FROM Core_Sequence WHERE ID = @id", "@id", sequenceID) == 1)
             {
-                var createdAliases = adapter.CreateIDs(new List<CreatedIDs>()
+                var createdIDs = adapter.CreateIDs(new List<CreatedIDs>()
                     {new CreatedIDs(){Count = 1, SequenceID = sequenceID}});
-                entity["barcode"] = createdAliases[0].Get(0);
+                entity["barcode"] = createdIDs[0].Get(0);
             }
         }
     }
