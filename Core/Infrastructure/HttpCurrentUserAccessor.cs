@@ -45,9 +45,9 @@ namespace Oblatec.Core.Infrastructure
                         Roles = user.RoleAccessMatrix.ToList(),
                         AuthenticatorKey = new Lazy<string>(() =>
                         {
-                            var identity = context.RequestServices.GetRequiredService<UserManager<IdentityUser>>();
-                            var signIn = identity.GetUserAsync(context.User).GetAwaiter().GetResult();
-                            return signIn == null ? null : identity.GetAuthenticatorKeyAsync(signIn).GetAwaiter().GetResult();
+                            var userManager = context.RequestServices.GetRequiredService<UserManager<IdentityUser>>();
+                            var identityUser = userManager.GetUserAsync(context.User).GetAwaiter().GetResult();
+                            return identityUser == null ? null : userManager.GetAuthenticatorKeyAsync(identityUser).GetAwaiter().GetResult();
                         })
                     };
                 }

@@ -238,11 +238,11 @@ namespace Oblatec.Demo.AssayDM
             SettingsRepository settings)
         {
             // No user manager is passed in; saving relies only on the current user accessor.
-            var saveGeologyDemo = new ServiceSaveEntities(dam, model, currentUserAccessor, settings, oblatecUserManager: null);
+            var saveService = new ServiceSaveEntities(dam, model, currentUserAccessor, settings, oblatecUserManager: null);
             // Inboxes are saved first, then methods, each in its own Save call from a freshly
             // parsed document.
-            saveGeologyDemo.Save(JObject.Parse(JSON_REQUEST_INBOXES));
-            saveGeologyDemo.Save(JObject.Parse(JSON_METHODS));
+            saveService.Save(JObject.Parse(JSON_REQUEST_INBOXES));
+            saveService.Save(JObject.Parse(JSON_METHODS));
         }
 
         #endregion

@@ -56,7 +56,7 @@ namespace Oblatec.Demo.DemoManager
                     database = new DatamodelCodegenSqlServer(_settings);
                     break;
             }
-            using (var iDA = _dam.CreateAdapter())
+            using (var adapter = _dam.CreateAdapter())
             {
                 // Core_Sequence is always excluded, even when named explicitly or through its
                 // group, so sequence state survives a reset. The comparison is case-sensitive.
@@ -64,7 +64,7 @@ namespace Oblatec.Demo.DemoManager
                 // An empty or null command means nothing needs truncating, so no statement is
                 // sent.
                 if (!string.IsNullOrEmpty(cmdTruncTables))
-                    iDA.ExecuteNonQuery(cmdTruncTables);
+                    adapter.ExecuteNonQuery(cmdTruncTables);
             }
         }
     }

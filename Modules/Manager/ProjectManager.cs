@@ -43,12 +43,12 @@ namespace Oblatec.Modules.Manager
 
         public void Delete(string projectId)
         {
-            using (var a = _dam.CreateAdapter())
+            using (var adapter = _dam.CreateAdapter())
             {
                 // Permission is checked before anything is deleted. A caller without write
                 // permission gets NotAuthorized and nothing changes.
-                CheckWritePermission(projectId, a);
-                a.DeleteEntity(projectId, "Project");
+                CheckWritePermission(projectId, adapter);
+                adapter.DeleteEntity(projectId, "Project");
             }
         }
 
@@ -56,11 +56,11 @@ namespace Oblatec.Modules.Manager
         {
             using (var db = _dam.CreateEFContext())
             {
-                using (var a = _dam.CreateAdapter())
+                using (var adapter = _dam.CreateAdapter())
                 {
                     // Listing the access entries requires write permission on the project, not
                     // just read.
-                    CheckWritePermission(projectId, a);
+                    CheckWritePermission(projectId, adapter);
 
                     // Each row carries its resolved user or department. The one that is not set
                     // comes back as null.
@@ -84,9 +84,9 @@ namespace Oblatec.Modules.Manager
         {
             using (var db = _dam.CreateEFContext())
             {
-                using (var d = _dam.CreateAdapter())
+                using (var adapter = _dam.CreateAdapter())
                 {
-                    CheckReadPermission(projectId, d);
+                    CheckReadPermission(projectId, adapter);
                     // Outside the "DP" data access mode the access matrix is not consulted, and
                     // every active user counts as able to work on the project.
                     if (_settingsRepository.GetDataAccess() != "DP")
@@ -118,9 +118,9 @@ namespace Oblatec.Modules.Manager
         {
             using (var db = _dam.CreateEFContext())
             {
-                using (var a = _dam.CreateAdapter())
+                using (var adapter = _dam.CreateAdapter())
                 {
-                    CheckWritePermission(projectId, a);
+                    CheckWritePermission(projectId, adapter);
 
                     // An access type is required, plus either a user or a department.
                     if (string.IsNullOrWhiteSpace(accessType) || (string.IsNullOrEmpty(userID) && string.IsNullOrEmpty(departmentID)))
@@ -192,11 +192,11 @@ namespace Oblatec.Modules.Manager
 
         public void RemoveAccess(string userOrDeptId, string projectId)
         {
-            using (var a = _dam.CreateAdapter())
+            using (var adapter = _dam.CreateAdapter())
             {
                 using (var db = _dam.CreateEFContext())
                 {
-                    CheckWritePermission(projectId, a);
+                    CheckWritePermission(projectId, adapter);
                     projectId = projectId.Trim().ToUpperInvariant();
                     userOrDeptId = userOrDeptId.Trim().ToUpperInvariant();
                     // One ID is checked against both the user and the department columns. Only the
@@ -204,7 +204,7 @@ namespace Oblatec.Modules.Manager
                     var pam = db.ProjectAccessMatrix.FirstOrDefault(p => p.ProjectID == projectId && (p.UserID == userOrDeptId || p.DepartmentID == userOrDeptId));
                     // Revoking access that does not exist is an error, not a silent no-op.
                     if (pam == null) throw new UserMessageException(ErrorCode.NotFound, "No access exists");
-                    a.DeleteAssociatedRecord(pam.ID, "ProjectAccessMatrix");
+                    adapter.DeleteAssociatedRecord(pam.ID, "ProjectAccessMatrix");
                     // As when granting, the affected users are refreshed so that they lose the
                     // revoked rights.
                     var users = new List<string> { pam.UserID };

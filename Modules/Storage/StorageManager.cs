@@ -64,12 +64,12 @@ namespace Oblatec.Modules.Storage
                     throw new UserMessageException(ErrorCode.ENTITY_DOES_NOT_EXIST);
                 }
 
-                var cityLocation = result.Rows[0];
-                SetExtraProperties(adapter, cityLocation, true);
+                var location = result.Rows[0];
+                SetExtraProperties(adapter, location, true);
                 // An empty map is passed so that every ancestor level is loaded through
                 // GetParents.
-                cityLocation["displayName"] = GetDisplayName(adapter, cityLocation, new Dictionary<string, DynamicEntity>());
-                return cityLocation;
+                location["displayName"] = GetDisplayName(adapter, location, new Dictionary<string, DynamicEntity>());
+                return location;
             }
         }
 
@@ -195,7 +195,7 @@ namespace Oblatec.Modules.Storage
                 if (inputLocations.Any(il => !string.IsNullOrEmpty(il.ID)))
                 {
                     // check existing
-                    var existing = adapter.ExecuteQueryDefinition(new QueryFromODataURL(_model, "Location", new List<KeyValuePair<string, StringValues>> { new KeyValuePair<string, StringValues>("$filter", $"ID in ({string.Join(",", inputLocations.Select(il => $"'{il.ID?.Replace("'", "''")}'"))})") }));
+                    adapter.ExecuteQueryDefinition(new QueryFromODataURL(_model, "Location", new List<KeyValuePair<string, StringValues>> { new KeyValuePair<string, StringValues>("$filter", $"ID in ({string.Join(",", inputLocations.Select(il => $"'{il.ID?.Replace("'", "''")}'"))})") }));
                 }
 
                 // The table permission check is skipped for this save.

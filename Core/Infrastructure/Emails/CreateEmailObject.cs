@@ -33,8 +33,7 @@ namespace Oblatec.Core.Infrastructure.Emails
             List<Tuple<string, byte[]>> attachmentFiles = new List<Tuple<string, byte[]>>();
             List<Tuple<string, byte[]>> inlineFiles = new List<Tuple<string, byte[]>>();
 
-            var formFileCollection = forms.Files;
-            foreach (var file in formFileCollection)
+            foreach (var file in forms.Files)
             {
                 MemoryStream ms = new MemoryStream();
                 file.CopyTo(ms);

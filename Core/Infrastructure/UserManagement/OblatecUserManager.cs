@@ -149,8 +149,8 @@ namespace Oblatec.Core.Infrastructure.UserManagement
                     if (!string.IsNullOrEmpty(updatedUser.DepartmentID) && user.DepartmentID != updatedUser.DepartmentID.ToUpperInvariant()) {
 
                         // Remove access to the old department
-                        var hasDepAccess = db.DeptAccessMatrix.Where(x => x.UserID == user.ID && x.DepartmentID == user.DepartmentID);
-                        db.RemoveRange(hasDepAccess);
+                        var oldDepartmentAccess = db.DeptAccessMatrix.Where(x => x.UserID == user.ID && x.DepartmentID == user.DepartmentID);
+                        db.RemoveRange(oldDepartmentAccess);
                         db.SaveChanges();
 
                         user.DepartmentID = updatedUser.DepartmentID.ToUpperInvariant();
